@@ -36,11 +36,16 @@ public static class ThemeService
     {
         var color = (isPremium ? Parse(accent) : null) ?? Parse(Default)!.Value;
         Current = $"#{color.R:X2}{color.G:X2}{color.B:X2}";
-        if (Application.Current is { } app)
+        if (Application.Current is not { } app) return;
+        // The views take AccentBrush as a StaticResource: recolouring the brush they share updates
+        // them at once; a frozen one can only be replaced, which reaches the windows opened later.
+        if (app.Resources["AccentBrush"] is SolidColorBrush { IsFrozen: false } shared)
         {
-            var brush = new SolidColorBrush(color);
-            brush.Freeze();
-            app.Resources["AccentBrush"] = brush;
+            shared.Color = color;
+        }
+        else
+        {
+            app.Resources["AccentBrush"] = new SolidColorBrush(color);
         }
     }
 }

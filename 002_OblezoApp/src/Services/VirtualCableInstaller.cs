@@ -21,8 +21,8 @@ public static class VirtualCableInstaller
     /// </summary>
     public static async Task DownloadAndLaunchInstallerAsync()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "Oblezo-VBCABLE");
-        if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
+        // A folder of its own each time: the setup of an earlier attempt may still hold its files.
+        var folder = Path.Combine(Path.GetTempPath(), "Oblezo-VBCABLE-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(folder);
 
         var zip = Path.Combine(folder, "VBCABLE_Driver_Pack.zip");
