@@ -33,10 +33,10 @@ internal sealed record EqCoefficients(double B0, double B1, double B2, double A1
         // Cut filters ignore GainDb; only peaks and shelves use the amplitude a.
         var (b0, b1, b2, a0, a1, a2, stages) = band.Kind switch
         {
-            EqBandKind.LowCut => (
+            EqBandKind.HighPass => (
                 (1 + cos) / 2, -(1 + cos), (1 + cos) / 2,
                 1 + alpha, -2 * cos, 1 - alpha, 2),
-            EqBandKind.HighCut => (
+            EqBandKind.LowPass => (
                 (1 - cos) / 2, 1 - cos, (1 - cos) / 2,
                 1 + alpha, -2 * cos, 1 - alpha, 2),
             EqBandKind.LowShelf => Shelf(a, cos, sin, q, low: true),
