@@ -10,5 +10,9 @@ public enum VoiceFilter
     Telephone = 2,
     Megaphone = 3,
     GasMask = 4,
-    Underwater = 5
+    Underwater = 5,
+    Static = 6,
+    Glitch = 7,
+    Whisper = 8,
+    Bit = 9
 }
