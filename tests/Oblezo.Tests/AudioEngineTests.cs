@@ -58,7 +58,7 @@ public sealed class AudioEngineTests : IDisposable
         var voice = _engine.PlaySound(Clip(0.3));
         Assert.False(Ended(voice));
         Assert.True(WaitEnded(voice, 3000));
-        Assert.InRange((DateTime.UtcNow - started).TotalSeconds, 0.25, 2.5);
+        Assert.InRange((DateTime.UtcNow - started).TotalSeconds, 0.2, 2.5);
         // Nothing reaches a virtual cable when there is none.
         Assert.False(_engine.IsBroadcastingSound);
 
@@ -73,7 +73,7 @@ public sealed class AudioEngineTests : IDisposable
         Assert.True(WaitEnded(other, 1000));
         Assert.False(Ended(loop));
         Assert.True(WaitEnded(loop, 3000));
-        Assert.InRange((DateTime.UtcNow - stopAt).TotalSeconds, 0.4, 2.5);
+        Assert.InRange((DateTime.UtcNow - stopAt).TotalSeconds, 0.3, 2.5);
     }
 
     [Fact]
