@@ -47,23 +47,18 @@ public sealed class DuckingSampleProvider : ISampleProvider
         var rate = WaveFormat.SampleRate;
         var frames = read / channels;
 
-        // The level is read once per block; the hold counts down in frames from there.
+        // The level is read once per block and holds for all of it; the hold counts down in
+        // frames once a block finds the voice silent.
         var talking = Enabled && (TalkLevel?.Invoke() ?? 0f) > TalkThreshold;
-        if (talking)
-        {
-            _holdFramesLeft = (int)(HoldSeconds * rate);
-        }
+        var hold = (int)(HoldSeconds * rate);
 
         var fall = 1f / (AttackSeconds * rate);
         var rise = 1f / (ReleaseSeconds * rate);
         var ducked = Math.Clamp(DuckedGain, 0f, 1f);
         for (var f = 0; f < frames; f++)
         {
+            _holdFramesLeft = talking ? hold : Math.Max(0, _holdFramesLeft - 1);
             var down = Enabled && _holdFramesLeft > 0;
-            if (_holdFramesLeft > 0)
-            {
-                _holdFramesLeft--;
-            }
 
             var target = down ? ducked : 1f;
             _gain = _gain > target ? Math.Max(target, _gain - fall) : Math.Min(target, _gain + rise);

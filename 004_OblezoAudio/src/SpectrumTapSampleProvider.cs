@@ -67,8 +67,9 @@ public sealed class SpectrumTapSampleProvider : ISampleProvider
 
         _fft.Forward(_re, _im);
 
-        // 2/N scales a full-scale sine to about 1 before the window's own loss.
-        var norm = 2f / FftSize;
+        // 2/N scales a full-scale sine to about 1, and the factor 2 makes up the Hann window's
+        // half gain, so a 0.5 sine reads about -6 dB.
+        var norm = 4f / FftSize;
         // Only bins below Nyquist are written; any extra entries in decibels keep their old
         // values.
         for (var bin = 0; bin < decibels.Length && bin < FftSize / 2; bin++)

@@ -20,7 +20,7 @@ public sealed class Denoiser : IDisposable
     private const float GainFloor = 0.1f;
 
     /// <summary>How far above the tracked floor a bin must rise to pass untouched.</summary>
-    private const float OverSubtraction = 2.5f;
+    private const float OverSubtraction = 3f;
 
     /// <summary>Per-frame rise of the noise floor while the signal stays above it (~4 dB/s).</summary>
     private const float FloorRise = 1.01f;
@@ -88,7 +88,7 @@ public sealed class Denoiser : IDisposable
         for (var k = 0; k < Bins; k++)
         {
             var p = (_re[k] * _re[k]) + (_im[k] * _im[k]);
-            _power[k] = _primed ? (0.6f * _power[k]) + (0.4f * p) : p;
+            _power[k] = _primed ? (0.8f * _power[k]) + (0.2f * p) : p;
 
             // The floor follows the quietest level at once and creeps up slowly otherwise.
             _noise[k] = !_primed || _power[k] < _noise[k] ? _power[k] : _noise[k] * FloorRise;

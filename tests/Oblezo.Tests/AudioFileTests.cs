@@ -1,0 +1,71 @@
+using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
+using Oblezo.Audio;
+
+namespace Oblezo.Tests;
+
+public sealed class AudioFileTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "oblezo-tests", Guid.NewGuid().ToString("N"));
+
+    public AudioFileTests() => Directory.CreateDirectory(_folder);
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    [Fact]
+    public void WavAndOggDecodeToTheCanonicalFormatAndSeek()
+    {
+        // Half a second of a 440 Hz sine at 0.5, mono 22.05 kHz: the OGG file in Data/ holds the same.
+        var wav = Path.Combine(_folder, "tone.wav");
+        WaveFileWriter.CreateWaveFile16(wav, new SignalGenerator(22050, 1)
+            { Gain = 0.5, Frequency = 440, Type = SignalGeneratorType.Sin }.Take(TimeSpan.FromSeconds(0.5)));
+        var ogg = Path.Combine(AppContext.BaseDirectory, "Data", "tone.ogg");
+
+        foreach (var path in new[] { wav, ogg })
+        {
+            using (var opened = AudioFileFactory.Open(path))
+            {
+                Assert.Equal(0.5, opened.TotalTime.TotalSeconds, 0.02);
+                Assert.Equal((22050, 1), (opened.Source.WaveFormat.SampleRate, opened.Source.WaveFormat.Channels));
+
+                // From the middle, about half of the 11025 samples are left.
+                opened.Seek(TimeSpan.FromSeconds(0.25));
+                var rest = 0;
+                var buffer = new float[4096];
+                int read;
+                while ((read = opened.Source.Read(buffer, 0, buffer.Length)) > 0) rest += read;
+                Assert.InRange(rest, 5200, 5800);
+            }
+
+            // CachedSound resamples to 44.1 kHz stereo and keeps the tone's level and pitch.
+            var sound = new CachedSound(path);
+            Assert.Equal(0.5, sound.Duration.TotalSeconds, 0.02);
+            Assert.InRange(sound.Data.Length, 43000, 45200);
+            Assert.InRange(sound.Data.Max(), 0.45f, 0.56f);
+            var left = sound.Data.Where((_, i) => i % 2 == 0).ToArray();
+            Assert.Equal(left, sound.Data.Where((_, i) => i % 2 == 1));
+            var crossings = Enumerable.Range(1, left.Length - 1).Count(i => left[i - 1] < 0 && left[i] >= 0);
+            Assert.InRange(crossings, 215, 225);
+        }
+    }
+
+    [Fact]
+    public void UndecodableFilesThrowWhatTheImportCatches()
+    {
+        var garbage = new byte[2000];
+        new Random(3).NextBytes(garbage);
+        foreach (var name in new[] { "faux.wav", "faux.ogg", "faux.mp3", "vide.wav" })
+        {
+            var path = Path.Combine(_folder, name);
+            File.WriteAllBytes(path, name.StartsWith("vide") ? [] : garbage);
+            var ex = Record.Exception(() => AudioFileFactory.Open(path));
+            Assert.True(ex is NotSupportedException or InvalidOperationException or IOException
+                or System.Runtime.InteropServices.COMException, $"{name}: {ex?.GetType()}");
+
+            // The refused file is not left open: the import deletes its copy.
+            File.Delete(path);
+        }
+
+        Assert.Throws<FileNotFoundException>(() => AudioFileFactory.Open(Path.Combine(_folder, "absent.wav")));
+    }
+}
