@@ -69,7 +69,7 @@ public sealed class VoiceChain : IDisposable
         var sub = Math.Clamp(e.Sub, 0, 100);
         _timbre.Set(
         [
-            new EqBandSettings { Kind = EqBandKind.LowShelf, Hz = 300, GainDb = (-timbre * 0.06) + (sub * 0.06), Q = 0.71 },
+            new EqBandSettings { Kind = EqBandKind.LowShelf, Hz = 300, GainDb = (-timbre * 0.06) + (sub * 0.04), Q = 0.71 },
             new EqBandSettings { Kind = EqBandKind.HighShelf, Hz = 2000, GainDb = timbre * 0.12, Q = 0.71 },
         ], timbre != 0 || sub > 0);
         _filter.Filter = e.Filter;
@@ -112,6 +112,7 @@ public sealed class VoiceChain : IDisposable
         private readonly Layer _sub;
         private readonly float[][] _mod;
         private readonly float[][] _comb;
+        private readonly float[][] _robotComb;
         private readonly float[][] _echo;
         private readonly float[] _whisperIn = new float[WhisperSize];
         private readonly float[] _whisperOut = new float[WhisperSize];
@@ -130,7 +131,7 @@ public sealed class VoiceChain : IDisposable
         private float _envelope;
 
         private sealed record Settings(
-            float Choir, float Sub, float Wobble, float Vibrato, float VibratoHz, float Robot, float RobotHz,
+            float Makeup, float Choir, float Sub, float Wobble, float Vibrato, float VibratoHz, float Robot, float RobotHz, int RobotDelay,
             float Metal, int MetalDelay, float Whisper, float Drive, float Echo, int EchoDelay);
 
         public EffectStage(ISampleProvider source)
@@ -144,6 +145,7 @@ public sealed class VoiceChain : IDisposable
             _subLow = new float[_channels];
             _mod = NewLines(ModLength);
             _comb = NewLines(4096);
+            _robotComb = NewLines(4096);
             _echo = NewLines(2 * _rate);
             _envelopeFall = MathF.Exp(-1f / (0.030f * _rate));
             for (var n = 0; n < WhisperSize; n++)
@@ -158,7 +160,7 @@ public sealed class VoiceChain : IDisposable
                 // 2-6 kHz breath is lifted.
                 var hz = k * (float)_rate / WhisperSize;
                 var weight = Math.Clamp((hz - 150f) / 450f, 0.03f, 1f);
-                _breath[k] = weight * (hz is > 1800 and < 6000 ? 2.2f : 1.2f);
+                _breath[k] = weight * (hz is > 1800 and < 6000 ? 2.8f : 1.5f);
             }
         }
 
@@ -170,8 +172,11 @@ public sealed class VoiceChain : IDisposable
         {
             static float Amount(double value) => (float)(Math.Clamp(value, 0, 100) / 100);
             _settings = e.IsNeutral ? null : new Settings(
+                // The two crossfaded grain heads of the pitch shifter lose about 2.4 dB on a voice.
+                Math.Abs(e.Pitch) >= 0.5 ? 1.32f : 1f,
                 Amount(e.Choir), Amount(e.Sub), Amount(e.Wobble), Amount(e.Vibrato),
-                (float)Math.Clamp(e.VibratoHz, 1, 20), Amount(e.Robot), (float)Math.Clamp(e.RobotHz, 10, 2000),
+                (float)Math.Clamp(e.VibratoHz, 1, 20), Amount(e.Robot), (float)Math.Clamp(e.RobotHz, 20, 2000),
+                (int)(_rate / Math.Clamp(e.RobotHz, 20, 2000)),
                 Amount(e.Metal), (int)(_rate / Math.Clamp(e.MetalHz, 20, 4000)), Amount(e.Whisper),
                 Amount(e.Drive), Amount(e.Echo), (int)(_rate * Math.Clamp(e.EchoMs, 20, 1900) / 1000));
         }
@@ -206,9 +211,10 @@ public sealed class VoiceChain : IDisposable
             var vibratoDepth = s.Vibrato * 0.035 * _rate / (2 * Math.PI * s.VibratoHz);
             var subLowpass = 1f - MathF.Exp(-2 * MathF.PI * 400 / _rate);
             var driveAmount = 1f + (s.Drive * 6f);
-            var driveNormalize = 1f / MathF.Tanh(driveAmount);
+            // Saturation fills the waveform out, so it is trimmed back by up to 5 dB.
+            var driveNormalize = 1f / MathF.Tanh(driveAmount) / (1 + (0.8f * s.Drive));
             var combFeedback = 0.6f + (0.3f * s.Metal);
-            var combWet = MathF.Sqrt(1 - (combFeedback * combFeedback)) * 1.6f;
+            var combWet = MathF.Sqrt(1 - (combFeedback * combFeedback)) * 1.2f;
             var echoFeedback = 0.2f + (0.4f * s.Echo);
 
             for (var frame = 0; frame < read / _channels; frame++)
@@ -216,9 +222,10 @@ public sealed class VoiceChain : IDisposable
                 var wobble = Math.Sin(_wobblePhase);
                 var vibrato = Math.Sin(_vibratoPhase);
                 var delay = 1 + (wobbleDepth * (1 + wobble)) + (vibratoDepth * (1 + vibrato));
-                var ring = (float)Math.Sin(_robotPhase);
+                // A square carrier: sidebands all the way up, the buzz of a machine.
+                var ring = _robotPhase < Math.PI ? 1f : -1f;
                 // Tremolo follows the vibrato; the wobble also flutters the level.
-                var gain = (float)(1 - (s.Vibrato * 0.45 * (0.5 + (0.5 * vibrato))) - (s.Wobble * 0.35 * (0.5 + (0.5 * wobble))));
+                var gain = s.Makeup * (float)(1 - (s.Vibrato * 0.45 * (0.5 + (0.5 * vibrato))) - (s.Wobble * 0.35 * (0.5 + (0.5 * wobble))));
                 var index = offset + (frame * _channels);
 
                 var mono = 0f;
@@ -235,7 +242,7 @@ public sealed class VoiceChain : IDisposable
                     {
                         // The octave below, kept to its lows so it rumbles under the voice.
                         _subLow[c] += (_scratch[(2 * read) + n] - _subLow[c]) * subLowpass;
-                        x += _subLow[c] * s.Sub * 1.4f;
+                        x += _subLow[c] * s.Sub * 0.6f;
                     }
 
                     if (s.Wobble > 0 || s.Vibrato > 0)
@@ -251,7 +258,12 @@ public sealed class VoiceChain : IDisposable
 
                     if (s.Robot > 0)
                     {
-                        x += ((x * ring * 1.3f) - x) * s.Robot;
+                        // Ring modulated, then rung through a comb tuned to RobotHz: the machine
+                        // buzzes on one note.
+                        var line = _robotComb[c];
+                        var y = (x * ring) + (0.5f * line[(_combPos - s.RobotDelay + line.Length) % line.Length]);
+                        line[_combPos] = y;
+                        x += ((y * 0.95f) - x) * s.Robot;
                     }
 
                     if (s.Metal > 0)

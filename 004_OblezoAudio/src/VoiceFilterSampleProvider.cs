@@ -46,13 +46,13 @@ public sealed class VoiceFilterSampleProvider : ISampleProvider
             var (bands, shape) = value switch
             {
                 // A narrow, crackling band, pushed into saturation.
-                VoiceFilter.Radio => (Band(500, 2800, 1600, 5, 1.0), new Shape(4, 0.10f, 1.9f)),
+                VoiceFilter.Radio => (Band(500, 2800, 1600, 5, 1.0), new Shape(4, 0.10f, 0.85f)),
                 // The classic 300-3400 Hz line, a little warm.
-                VoiceFilter.Telephone => (Band(300, 3400, 1000, 3, 0.8), new Shape(1.5f, 0, 1.4f)),
+                VoiceFilter.Telephone => (Band(300, 3400, 1000, 3, 0.8), new Shape(1.5f, 0, 1.0f)),
                 // A horn: thin, very bright and hard clipped.
                 VoiceFilter.Megaphone => (Band(700, 4500, 2200, 9, 1.4), new Shape(9, 0.02f, 1.0f)),
                 // Muffled behind the cartridge, with the boxy ring of the mask.
-                VoiceFilter.GasMask => (Band(120, 1100, 500, 7, 2.5), new Shape(1.2f, 0, 1.3f)),
+                VoiceFilter.GasMask => (Band(120, 1100, 500, 7, 2.5), new Shape(1.2f, 0, 1.0f)),
                 // Only the lows get through the water, with a hollow resonance.
                 VoiceFilter.Underwater => (Band(80, 550, 300, 6, 1.5), new Shape(0, 0, 2.2f)),
                 _ => (Array.Empty<EqBandSettings>(), Shape.Clean),
