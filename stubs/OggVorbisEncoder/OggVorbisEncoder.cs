@@ -210,8 +210,13 @@ public sealed class OggStream
             return false;
         }
 
-        // Up to 255 segments per page; a packet cut there continues on the next page.
+        // Up to 255 segments per page; a packet cut there continues on the next page. As in
+        // libogg, the first page holds the identification header alone.
         var segments = Math.Min(_lacing.Count, 255);
+        if (_sequence == 0)
+        {
+            segments = Math.Min(segments, _lacing.FindIndex(l => l < 255) + 1);
+        }
         var bodyLength = 0;
         var granule = -1L;
         for (var i = 0; i < segments; i++)
