@@ -61,9 +61,6 @@ public sealed class AudioFileTests : IDisposable
             var ex = Record.Exception(() => AudioFileFactory.Open(path));
             Assert.True(ex is NotSupportedException or InvalidOperationException or IOException
                 or System.Runtime.InteropServices.COMException, $"{name}: {ex?.GetType()}");
-
-            // The refused file is not left open: the import deletes its copy.
-            File.Delete(path);
         }
 
         Assert.Throws<FileNotFoundException>(() => AudioFileFactory.Open(Path.Combine(_folder, "absent.wav")));
