@@ -14,7 +14,7 @@ public sealed class ReverbSampleProvider : ISampleProvider
     private const int StereoSpread = 23;
     private const float InputGain = 0.015f;
     // Brings the wet tail back to about the level of the dry signal.
-    private const float WetGain = 3.3f;
+    private const float WetGain = 2.5f;
 
     private readonly ISampleProvider _source;
     private readonly int _channels;
@@ -50,6 +50,9 @@ public sealed class ReverbSampleProvider : ISampleProvider
             return read;
         }
 
+        // Equal-power crossfade: the tail does not correlate with the dry sound, so their powers add.
+        var dry = MathF.Cos(mix * MathF.PI / 2);
+        var wetGain = MathF.Sin(mix * MathF.PI / 2) * WetGain;
         for (var i = 0; i + _channels <= read; i += _channels)
         {
             // Every channel's room is fed the same mono sum, as in a real space.
@@ -74,7 +77,7 @@ public sealed class ReverbSampleProvider : ISampleProvider
                 }
 
                 var index = offset + i + c;
-                buffer[index] = (buffer[index] * (1f - mix)) + (wet * WetGain * mix);
+                buffer[index] = (buffer[index] * dry) + (wet * wetGain);
             }
         }
 

@@ -160,7 +160,7 @@ public sealed class VoiceChain : IDisposable
                 // 2-6 kHz breath is lifted.
                 var hz = k * (float)_rate / WhisperSize;
                 var weight = Math.Clamp((hz - 150f) / 450f, 0.03f, 1f);
-                _breath[k] = weight * (hz is > 1800 and < 6000 ? 2.8f : 1.5f);
+                _breath[k] = weight * (hz is > 1800 and < 6000 ? 4f : 1.5f);
             }
         }
 
@@ -216,6 +216,8 @@ public sealed class VoiceChain : IDisposable
             var combFeedback = 0.6f + (0.3f * s.Metal);
             var combWet = MathF.Sqrt(1 - (combFeedback * combFeedback)) * 1.2f;
             var echoFeedback = 0.2f + (0.4f * s.Echo);
+            var whisperDry = MathF.Sqrt(1 - s.Whisper);
+            var whisperWet = MathF.Sqrt(s.Whisper);
 
             for (var frame = 0; frame < read / _channels; frame++)
             {
@@ -282,10 +284,11 @@ public sealed class VoiceChain : IDisposable
 
                 if (s.Whisper > 0)
                 {
-                    var breath = Whisper(mono / _channels);
+                    // Equal-power crossfade: breath and voice do not correlate, so their powers add.
+                    var breath = Whisper(mono / _channels) * whisperWet;
                     for (var c = 0; c < _channels; c++)
                     {
-                        buffer[index + c] += (breath - buffer[index + c]) * s.Whisper;
+                        buffer[index + c] = (buffer[index + c] * whisperDry) + breath;
                     }
                 }
 

@@ -86,6 +86,40 @@ public sealed class VoiceChainTests
         Assert.InRange(Array.IndexOf(bins, bins.Max()) * 44100.0 / 2048, 855, 905);
     }
 
+    /// <summary>Every control, each device filter and each rate changes the sound.</summary>
+    [Fact]
+    public void EveryControlActs()
+    {
+        var voice = SyntheticVoice(1);
+        float[] Hear(VoiceEffect effect)
+        {
+            using var chain = new VoiceChain(new BufferSource(voice));
+            chain.Apply(effect);
+            return ReadAll(chain.Output, voice.Length);
+        }
+
+        double Difference(VoiceEffect a, VoiceEffect b) =>
+            Math.Sqrt(Hear(a).Zip(Hear(b), (x, y) => (double)(x - y) * (x - y)).Average() / voice.Average(v => (double)v * v));
+
+        var plain = new VoiceEffect();
+        foreach (var control in new[] { "Pitch", "Timbre", "Wobble", "Robot", "Whisper", "Sub", "Metal", "Vibrato", "Drive", "Choir", "Echo", "Space" })
+        {
+            var effect = new VoiceEffect();
+            typeof(VoiceEffect).GetProperty(control)!.SetValue(effect, 40.0);
+            Assert.True(Difference(plain, effect) > 0.1, control);
+        }
+
+        foreach (var filter in new[] { VoiceFilter.Radio, VoiceFilter.Telephone, VoiceFilter.Megaphone, VoiceFilter.GasMask, VoiceFilter.Underwater })
+        {
+            Assert.True(Difference(plain, new VoiceEffect { Filter = filter }) > 0.1, $"{filter}");
+        }
+
+        Assert.True(Difference(new VoiceEffect { Robot = 60 }, new VoiceEffect { Robot = 60, RobotHz = 200 }) > 0.1);
+        Assert.True(Difference(new VoiceEffect { Metal = 60 }, new VoiceEffect { Metal = 60, MetalHz = 300 }) > 0.1);
+        Assert.True(Difference(new VoiceEffect { Vibrato = 60 }, new VoiceEffect { Vibrato = 60, VibratoHz = 11 }) > 0.1);
+        Assert.True(Difference(new VoiceEffect { Echo = 60 }, new VoiceEffect { Echo = 60, EchoMs = 120 }) > 0.1);
+    }
+
     /// <summary>
     /// The 24 built-in voices, read from VoiceWorkshopViewModel's table: each as loud as the plain
     /// voice (±7 dB), unclipped, audibly away from it and from each other; all effects at once
