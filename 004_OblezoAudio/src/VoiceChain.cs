@@ -101,7 +101,6 @@ public sealed class VoiceChain : IDisposable
     /// </summary>
     private sealed class EffectStage : ISampleProvider
     {
-        private const int ModLength = 1024;
         private const int WhisperSize = 256;
         private const int WhisperHop = WhisperSize / 2;
 
@@ -111,6 +110,7 @@ public sealed class VoiceChain : IDisposable
         private readonly Layer[] _choir;
         private readonly Layer _sub;
         private readonly float[][] _mod;
+        private readonly int _modLength;
         private readonly float[][] _comb;
         private readonly float[][] _robotComb;
         private readonly float[][] _echo;
@@ -143,9 +143,11 @@ public sealed class VoiceChain : IDisposable
             _choir = [new Layer(source.WaveFormat, 0.97f, 0.031), new Layer(source.WaveFormat, 1.035f, 0.053)];
             _sub = new Layer(source.WaveFormat, 0.5f, 0);
             _subLow = new float[_channels];
-            _mod = NewLines(ModLength);
-            _comb = NewLines(4096);
-            _robotComb = NewLines(4096);
+            // Room for the deepest wobble plus vibrato (about 14 ms), and for a comb at 20 Hz.
+            _modLength = _rate / 40;
+            _mod = NewLines(_modLength);
+            _comb = NewLines((_rate / 20) + 1);
+            _robotComb = NewLines((_rate / 20) + 1);
             _echo = NewLines(2 * _rate);
             _envelopeFall = MathF.Exp(-1f / (0.030f * _rate));
             for (var n = 0; n < WhisperSize; n++)
@@ -252,10 +254,10 @@ public sealed class VoiceChain : IDisposable
                         // A moving delay bends the pitch up and down.
                         var line = _mod[c];
                         line[_modPos] = x;
-                        var at = _modPos - delay + ModLength;
+                        var at = _modPos - delay + _modLength;
                         var i0 = (int)at;
                         var frac = (float)(at - i0);
-                        x = line[i0 % ModLength] + ((line[(i0 + 1) % ModLength] - line[i0 % ModLength]) * frac);
+                        x = line[i0 % _modLength] + ((line[(i0 + 1) % _modLength] - line[i0 % _modLength]) * frac);
                     }
 
                     if (s.Robot > 0)
@@ -321,7 +323,7 @@ public sealed class VoiceChain : IDisposable
                     buffer[index + c] = Math.Clamp(x, -1f, 1f);
                 }
 
-                _modPos = (_modPos + 1) % ModLength;
+                _modPos = (_modPos + 1) % _modLength;
                 _combPos = (_combPos + 1) % _comb[0].Length;
                 _echoPos = (_echoPos + 1) % _echo[0].Length;
                 _wobblePhase = (_wobblePhase + (2 * Math.PI * 8 / _rate)) % (2 * Math.PI);
