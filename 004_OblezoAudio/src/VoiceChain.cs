@@ -63,8 +63,8 @@ public sealed class VoiceChain : IDisposable
         // +100 is an octave up, -100 an octave down.
         _pitch.PitchRatio = (float)Math.Pow(2, Math.Clamp(e.Pitch, -100, 100) / 100);
         _effects.Set(e);
-        // Timbre tilts the spectrum around 1 kHz, up to ±12 dB in the highs; Sub adds weight under
-        // the voice.
+        // Timbre tilts the spectrum: up to ±12 dB above 2 kHz and half as much, the other way,
+        // under 300 Hz. Sub adds weight under the voice.
         var timbre = Math.Clamp(e.Timbre, -100, 100);
         var sub = Math.Clamp(e.Sub, 0, 100);
         _timbre.Set(
