@@ -1,4 +1,4 @@
-// Stand-in for the maker's servers that Oblezo talks to, which can't be had here: the Cyrilio
+// Stand-in for the maker's servers that Oblezo talks to, which can't be had here: the
 // account server (sign-in: this one refuses every sign-in, so it never grants Premium), the update
 // server (feed and installers, served from a folder) and the report server (each bug report or
 // idea is stored as a JSON file in a folder). Point the app at it with the environment variable

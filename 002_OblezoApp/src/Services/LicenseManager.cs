@@ -11,7 +11,7 @@ namespace Oblezo.App.Services;
 public sealed record LoginResult(bool Ok, string Message);
 
 /// <summary>
-/// The Cyrilio account. Premium comes only from the account server's answer in this session
+/// The user's account. Premium comes only from the account server's answer in this session
 /// (sign-in or refresh); nothing stored on this PC grants it. The session token is kept so the
 /// account server can be asked again at the next start.
 /// </summary>
