@@ -16,6 +16,7 @@ using Oblezo.Audio;
 using Oblezo.Core.Models;
 using Oblezo.Input;
 using Oblezo.Persistence;
+using LicenseManager = Oblezo.App.Services.LicenseManager;
 
 namespace Oblezo.App.ViewModels;
 

@@ -14,6 +14,7 @@ using Oblezo.Input;
 using Oblezo.Persistence;
 using Brush = System.Windows.Media.Brush;
 using Color = System.Windows.Media.Color;
+using LicenseManager = Oblezo.App.Services.LicenseManager;
 
 namespace Oblezo.App.ViewModels;
 

@@ -1,0 +1,23 @@
+using System.Globalization;
+
+namespace Oblezo.App.Converters;
+
+/// <summary>
+/// Writes a timeline position the French way: one decimal after a comma, with minutes once past
+/// 60 s (2 → "2,0", 2.5 → "2,5", 90 → "1:30,0").
+/// </summary>
+public static class TimelinePosition
+{
+    private static readonly CultureInfo French = CultureInfo.GetCultureInfo("fr-FR");
+
+    public static string Format(double seconds)
+    {
+        // Rounded first, so 59.96 reads "1:00,0" and never "60,0".
+        double tenths = Math.Round(Math.Max(0, seconds) * 10, MidpointRounding.AwayFromZero);
+        int minutes = (int)(tenths / 600);
+        double rest = (tenths - minutes * 600) / 10;
+        return minutes > 0
+            ? minutes.ToString(CultureInfo.InvariantCulture) + ":" + rest.ToString("00.0", French)
+            : rest.ToString("0.0", French);
+    }
+}

@@ -1,0 +1,10 @@
+namespace Oblezo.App.Views;
+
+/// <summary>The four screens of the main window.</summary>
+public enum AppView
+{
+    Soundboard,
+    Studio,
+    Voice,
+    Console
+}
