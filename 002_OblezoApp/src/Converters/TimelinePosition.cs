@@ -8,16 +8,16 @@ namespace Oblezo.App.Converters;
 /// </summary>
 public static class TimelinePosition
 {
-    private static readonly CultureInfo French = CultureInfo.GetCultureInfo("fr-FR");
-
     public static string Format(double seconds)
     {
         // Rounded first, so 59.96 reads "1:00,0" and never "60,0".
         double tenths = Math.Round(Math.Max(0, seconds) * 10, MidpointRounding.AwayFromZero);
         int minutes = (int)(tenths / 600);
         double rest = (tenths - minutes * 600) / 10;
-        return minutes > 0
-            ? minutes.ToString(CultureInfo.InvariantCulture) + ":" + rest.ToString("00.0", French)
-            : rest.ToString("0.0", French);
+        string text = minutes > 0
+            ? minutes.ToString(CultureInfo.InvariantCulture) + ":" + rest.ToString("00.0", CultureInfo.InvariantCulture)
+            : rest.ToString("0.0", CultureInfo.InvariantCulture);
+        // The comma is put in by hand, so the text is the same whatever the machine's culture.
+        return text.Replace('.', ',');
     }
 }

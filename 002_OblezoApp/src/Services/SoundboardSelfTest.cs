@@ -132,12 +132,12 @@ namespace Oblezo.App.Services
 
                 // ---- Réglages par son : qui entend le son --------------------
                 // Le réglage est enregistré dans le son.
-                b.Route = SoundRoute.Monitor;
+                b.Route = SoundRoute.OnlyMe;
                 Check("réglage « qui entend ce son » enregistré dans le son",
-                    b.Model.Route == SoundRoute.Monitor, "");
+                    b.Model.Route == SoundRoute.OnlyMe, "");
                 // The route is set back to Both so that later broadcast checks on b are not
                 // limited to the monitor.
-                b.Route = SoundRoute.Both;
+                b.Route = SoundRoute.Everyone;
 
                 // ---- Trois volumes indépendants ------------------------------
                 // Monitorage, micro passthrough (« Ma voix ») et diffusion (cible)
@@ -354,10 +354,10 @@ namespace Oblezo.App.Services
                 // son de voix reste.
                 var lowTone = new VoiceFilterSampleProvider(new SignalGenerator(44100, 1)
                     { Gain = 0.3, Frequency = 100 })
-                    { Filter = VoiceFilter.Walkie };
+                    { Filter = VoiceFilter.Radio };
                 var highTone = new VoiceFilterSampleProvider(new SignalGenerator(44100, 1)
                     { Gain = 0.3, Frequency = 1200 })
-                    { Filter = VoiceFilter.Walkie };
+                    { Filter = VoiceFilter.Radio };
                 // Measure skips the first 22050 samples, so filter start-up does not affect the
                 // RMS.
                 float walkieLow = Measure(lowTone, 22050);
@@ -389,7 +389,7 @@ namespace Oblezo.App.Services
                     { Gain = 0.3, Frequency = 440 });
                 float plain = Measure(chain.Output, 22050);
                 chain.Apply(new VoiceEffect
-                    { Pitch = -40, Wobble = 30, Metal = 20, Space = 50, Filter = VoiceFilter.Phone });
+                    { Pitch = -40, Wobble = 30, Metal = 20, Space = 50, Filter = VoiceFilter.Telephone });
                 float shifted = Measure(chain.Output, 22050);
                 // Both cleanups are turned on at strength 60. Only a finite value is required
                 // here, because cleanup may change the level a lot.
@@ -432,7 +432,7 @@ namespace Oblezo.App.Services
                     && workshop.Voices.All(v => !v.IsActive), "");
 
                 // Enregistrée sous un nom, puis effacée
-                workshop.Filter = VoiceFilter.Walkie;
+                workshop.Filter = VoiceFilter.Radio;
                 // PromptDialogWindow.TestAnswer stands in for the name prompt, so the save command
                 // runs without a dialog.
                 PromptDialogWindow.TestAnswer = "Flic en patrouille";
@@ -440,11 +440,11 @@ namespace Oblezo.App.Services
                 var saved = workshop.Voices.LastOrDefault();
                 Check("voix enregistrée sous un nom, et allumée",
                     saved is not null && saved.IsCustom && saved.Name == "Flic en patrouille"
-                    && saved.IsActive && saved.Effect.Filter == VoiceFilter.Walkie
+                    && saved.IsActive && saved.Effect.Filter == VoiceFilter.Radio
                     && saved.Effect.Space == 30, "");
                 await Task.Delay(500);
                 Check("voix enregistrée gardée dans les réglages",
-                    repositorySettings().CustomVoices.Any(v => v.Name == "Flic en patrouille" && v.Filter == VoiceFilter.Walkie)
+                    repositorySettings().CustomVoices.Any(v => v.Name == "Flic en patrouille" && v.Filter == VoiceFilter.Radio)
                     && repositorySettings().ActiveVoiceName == "Flic en patrouille", "");
 
                 // Les noms de Oblezo sont refusés ; le même nom remplace
@@ -587,7 +587,7 @@ namespace Oblezo.App.Services
                     && Math.Abs(EqResponse.GainDb(new[] { bell }, 100, 44100) - bellAtLow) < 0.5, "");
 
                 // Le coupe-bas enlève les graves, pas la voix.
-                var cut = new EqBandSettings { Kind = EqBandKind.LowCut, Hz = 200, Q = 0.71 };
+                var cut = new EqBandSettings { Kind = EqBandKind.HighPass, Hz = 200, Q = 0.71 };
                 // 50 Hz is two octaves below the 200 Hz cut and must fall below −40 dB. 2000 Hz
                 // must pass within 0.5 dB.
                 double lowCut = EqFrequencyResponse(50, t => Equalize(t, cut));
@@ -751,7 +751,7 @@ namespace Oblezo.App.Services
                 vm.GetBoardForKey(boardKey)!.SoundClipIds.AddRange(new[] { a.Id, b.Id, c.Id });
                 // Tous les sons : tri par nom, pas de réorganisation.
                 vm.SelectAllSoundsCommand.Execute(null);
-                Check("hors d'un board, tri par nom", vm.SelectedSort == SortOption.Name && !vm.CanReorder, "");
+                Check("hors d'un board, tri par nom", vm.SelectedSort == SortOption.NameAscending && !vm.CanReorder, "");
 
                 vm.SelectBoardCommand.Execute(vm.Boards[0]);
                 await Flush();

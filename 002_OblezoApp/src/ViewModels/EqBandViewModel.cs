@@ -35,16 +35,16 @@ public sealed class EqBandViewModel : ObservableObject
         // Any kind not listed, Mid included, is shown as "Médiums".
         Label = settings.Kind switch
         {
-            EqBandKind.LowCut => "Coupe-bas",
-            EqBandKind.Low => "Graves",
-            EqBandKind.High => "Aigus",
-            EqBandKind.HighCut => "Coupe-haut",
+            EqBandKind.HighPass => "Coupe-bas",
+            EqBandKind.LowShelf => "Graves",
+            EqBandKind.HighShelf => "Aigus",
+            EqBandKind.LowPass => "Coupe-haut",
             _ => "Médiums",
         };
     }
 
     /// <summary>Faux pour un coupe-bas ou un coupe-haut : il n'y a pas de gain à régler.</summary>
-    public bool HasGain => Settings.Kind is EqBandKind.Low or EqBandKind.Mid or EqBandKind.High;
+    public bool HasGain => Settings.Kind is EqBandKind.LowShelf or EqBandKind.Bell or EqBandKind.HighShelf;
 
     /// <summary>
     /// Each setter writes straight into the shared settings object, which is what the rest of the

@@ -149,8 +149,8 @@ public sealed partial class MainViewModel : ObservableObject
         _monitorVolumePercent = settings.MonitorVolume * 100;
         _broadcastVolumePercent = settings.BroadcastVolume * 100;
         _voiceVolumePercent = settings.MicPassthroughVolume * 100;
-        _engine.SetBusShare(OutputBusKind.Monitor, settings.MonitorVolume);
-        _engine.SetBusShare(OutputBusKind.Broadcast, settings.BroadcastVolume);
+        _engine.SetBusShare(OutputBusKind.Speakers, settings.MonitorVolume);
+        _engine.SetBusShare(OutputBusKind.VirtualCable, settings.BroadcastVolume);
         _engine.SetMicPassthroughVolume(settings.MicPassthroughVolume);
         _pushToTalkKey = settings.PushToTalkKey;
 
@@ -616,7 +616,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         if (!InfoDialogWindow.Confirm(Application.Current.MainWindow, "Supprimer ces sons",
                 $"Supprimer définitivement ces {clips.Length} sons de Oblezo ? Cette action est irréversible.",
-                actionText: "Supprimer"))
+                confirmText: "Supprimer"))
             return;
 
         // Categories and boards are rebuilt once, after all removals, rather than once for each
@@ -694,7 +694,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     partial void OnMonitorVolumePercentChanged(double value)
     {
-        _engine.SetBusShare(OutputBusKind.Monitor, value / 100);
+        _engine.SetBusShare(OutputBusKind.Speakers, value / 100);
         SaveBroadcastSoon();
     }
 
@@ -703,7 +703,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     partial void OnBroadcastVolumePercentChanged(double value)
     {
-        _engine.SetBusShare(OutputBusKind.Broadcast, value / 100);
+        _engine.SetBusShare(OutputBusKind.VirtualCable, value / 100);
         SaveBroadcastSoon();
     }
 
@@ -925,7 +925,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             InfoDialogWindow.Show(owner, "Import incomplet",
                 $"{failures.Count} fichier(s) n'ont pas pu être importés :",
-                kind: DialogKind.Warning, details: failures);
+                kind: DialogKind.Warning, items: failures);
         }
     }
 
@@ -974,7 +974,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         if (!InfoDialogWindow.Confirm(Application.Current.MainWindow, "Vider la bibliothèque",
                 $"Supprimer définitivement les {Clips.Count} sons de Oblezo ? Cette action est irréversible.",
-                actionText: "Tout supprimer"))
+                confirmText: "Tout supprimer"))
         {
             return;
         }
@@ -1073,7 +1073,7 @@ public sealed partial class MainViewModel : ObservableObject
         // The lambda parameter shadows the outer clip, but both refer to the same model.
         var vm = new SoundClipViewModel(
             clip,
-            onCommit: clip => PersistClip(clip),
+            persist: clip => PersistClip(clip),
             onLiveVolumeChanged: (id, volume) => _engine.SetLiveVolume(id, volume));
 
         Clips.Add(vm);
@@ -1449,7 +1449,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (!InfoDialogWindow.Confirm(Application.Current.MainWindow, "Supprimer ce board",
                 $"Supprimer le board « {board.Name} » ? Les sons qu'il contient ne seront pas supprimés de Oblezo.",
-                actionText: "Supprimer"))
+                confirmText: "Supprimer"))
             return;
 
         _repository.DeleteBoard(board.Id);
@@ -1514,7 +1514,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (!InfoDialogWindow.Confirm(Application.Current.MainWindow, "Supprimer ce son",
                 $"Supprimer définitivement « {clip.Name} » de Oblezo ? Cette action est irréversible.",
-                actionText: "Supprimer")) return;
+                confirmText: "Supprimer")) return;
 
         RemoveClip(clip);
         RebuildCategories();
@@ -1645,7 +1645,7 @@ public sealed partial class MainViewModel : ObservableObject
                 && !InfoDialogWindow.Confirm(window, "Raccourci déjà utilisé",
                     $"{binding.DisplayText} lance déjà « {string.Join(" », « ", others)} ». "
                     + "Avec le même raccourci, ces sons se lanceront ensemble, sauf dans un board qui n'en contient qu'un.",
-                    actionText: "Utiliser quand même"))
+                    confirmText: "Utiliser quand même"))
             {
                 clip.ShowSavedHotkey();
                 return;

@@ -332,7 +332,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDisposable
                 var t = TimeSpan.FromSeconds(s);
                 ticks.Add(new TimelineTick(
                     Label: t.ToString(t.TotalHours >= 1 ? @"h\:mm\:ss" : @"m\:ss"),
-                    OffsetPixels: s * PixelsPerSecond));
+                    X: s * PixelsPerSecond));
             }
 
             return ticks;

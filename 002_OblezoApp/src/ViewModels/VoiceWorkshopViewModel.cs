@@ -70,7 +70,7 @@ public sealed partial class VoiceWorkshopViewModel : ObservableObject
             "Petit, nerveux et malicieux."),
         (new VoiceEffect { Name = "Écureuil", Pitch = 100 }, CreatureCategory,
             "Une octave plus haut, façon dessin animé."),
-        (new VoiceEffect { Name = "Canard", Pitch = 40, Timbre = 45, Wobble = 80, Filter = VoiceFilter.Muffled },
+        (new VoiceEffect { Name = "Canard", Pitch = 40, Timbre = 45, Wobble = 80, Filter = VoiceFilter.GasMask },
             CreatureCategory, "Nasillard et vibrant, façon canard de dessin animé."),
         (new VoiceEffect { Name = "Fantôme", Pitch = -12, Whisper = 85, Echo = 40, EchoMs = 280, Space = 70 },
             CreatureCategory, "Un souffle lointain qui résonne dans le vide."),
@@ -84,11 +84,11 @@ public sealed partial class VoiceWorkshopViewModel : ObservableObject
             MachineCategory, "Une machine plus aiguë et plus froide."),
         (new VoiceEffect { Name = "Talkie-walkie", Filter = VoiceFilter.Radio }, MachineCategory,
             "Une radio qui grésille, comme sur le terrain."),
-        (new VoiceEffect { Name = "Téléphone", Filter = VoiceFilter.Phone }, MachineCategory,
+        (new VoiceEffect { Name = "Téléphone", Filter = VoiceFilter.Telephone }, MachineCategory,
             "Au bout du fil."),
         (new VoiceEffect { Name = "Mégaphone", Filter = VoiceFilter.Megaphone }, MachineCategory,
             "Un haut-parleur poussé à fond, dur et saturé."),
-        (new VoiceEffect { Name = "Masque à gaz", Pitch = -8, Filter = VoiceFilter.Muffled, Space = 4 }, MachineCategory,
+        (new VoiceEffect { Name = "Masque à gaz", Pitch = -8, Filter = VoiceFilter.GasMask, Space = 4 }, MachineCategory,
             "Étouffée, enfermée derrière un filtre."),
 
         //Places: large reverberation, echo.
@@ -322,9 +322,9 @@ public sealed partial class VoiceWorkshopViewModel : ObservableObject
         {
             new ChipViewModel("Aucun", VoiceFilter.None),
             new ChipViewModel("Talkie", VoiceFilter.Radio),
-            new ChipViewModel("Téléphone", VoiceFilter.Phone),
+            new ChipViewModel("Téléphone", VoiceFilter.Telephone),
             new ChipViewModel("Mégaphone", VoiceFilter.Megaphone),
-            new ChipViewModel("Masque", VoiceFilter.Muffled),
+            new ChipViewModel("Masque", VoiceFilter.GasMask),
             new ChipViewModel("Sous l'eau", VoiceFilter.Underwater),
         }.ToList();
 
@@ -830,7 +830,7 @@ public sealed partial class VoiceWorkshopViewModel : ObservableObject
             IsCustom = isCustom;
             Brush = CategoryBrush(category);
             CardBackground = CategoryBackground(category);
-            Signature = effect.Signature();
+            Signature = VoiceSignature.For(effect);
             // The ID is new on every run and for every replacement card. Hotkeys are stored by
             // name and registered under this ID.
             HotkeyOwner = Guid.NewGuid();
