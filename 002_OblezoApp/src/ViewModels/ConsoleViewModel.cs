@@ -201,6 +201,53 @@ public sealed partial class ConsoleViewModel : ObservableObject
     ];
 
     /// <summary>
+    /// Applies a preset chip: switches the console on, sets the high-pass band (off when the preset
+    /// has none), the six gains onto bands 1 to 6 and the compressor, then marks the chip. The
+    /// writes go under _applyingPreset, so they keep the preset's name instead of clearing it.
+    /// </summary>
+    [RelayCommand]
+    private void ApplyPreset(ChipViewModel chip)
+    {
+        if (chip.Value is not Preset preset) return;
+
+        _applyingPreset = true;
+        try
+        {
+            ActivePreset = preset.Name;
+            IsEnabled = true;
+
+            var highPass = Bands[0];
+            highPass.Settings.Enabled = preset.HighPassHz is not null;
+            if (preset.HighPassHz is { } hz) highPass.Settings.Hz = hz;
+            highPass.Refresh();
+            for (var i = 0; i < preset.Gains.Length; i++)
+            {
+                Bands[i + 1].Settings.GainDb = preset.Gains[i];
+                Bands[i + 1].Refresh();
+            }
+
+            Comp.Enabled = preset.Compress;
+            Comp.ThresholdDb = preset.Threshold;
+            Comp.Ratio = preset.Ratio;
+            Comp.AttackMs = preset.Attack;
+            Comp.ReleaseMs = preset.Release;
+            OnPropertyChanged(nameof(CompEnabled));
+            OnPropertyChanged(nameof(ThresholdDb));
+            OnPropertyChanged(nameof(Ratio));
+            OnPropertyChanged(nameof(AttackMs));
+            OnPropertyChanged(nameof(ReleaseMs));
+
+            RefreshPresetChips();
+            // One push, one redraw and one save for the whole preset.
+            OnSomethingChanged();
+        }
+        finally
+        {
+            _applyingPreset = false;
+        }
+    }
+
+    /// <summary>
     /// Reflects the active preset onto the chips.
     /// </summary>
     private void RefreshPresetChips()

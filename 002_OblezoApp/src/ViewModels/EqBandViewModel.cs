@@ -32,7 +32,7 @@ public sealed class EqBandViewModel : ObservableObject
         var brush = new SolidColorBrush(color);
         brush.Freeze();
         Brush = brush;
-        // Any kind not listed, Mid included, is shown as "Médiums".
+        // Any kind not listed, Bell included, is shown as "Médiums".
         Label = settings.Kind switch
         {
             EqBandKind.HighPass => "Coupe-bas",
