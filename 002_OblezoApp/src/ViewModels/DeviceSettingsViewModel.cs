@@ -7,6 +7,7 @@ using NAudio.CoreAudioApi;
 using Oblezo.Audio;
 using Oblezo.Core.Models;
 using Oblezo.Persistence;
+using Oblezo.App.Services;
 using Oblezo.App.Views;
 
 namespace Oblezo.App.ViewModels;
