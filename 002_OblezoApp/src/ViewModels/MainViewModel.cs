@@ -249,8 +249,8 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(CanReorder));
     }
 
-    private void ToggleMicRecordingIfPremium() => RunIfPremium(() => Studio.ToggleMicRecordingCommand.Execute(null));
-    private void ToggleSystemRecordingIfPremium() => RunIfPremium(() => Studio.ToggleRecordingCommand.Execute(null));
+    internal void ToggleMicRecordingIfPremium() => RunIfPremium(() => Studio.ToggleMicRecordingCommand.Execute(null));
+    internal void ToggleSystemRecordingIfPremium() => RunIfPremium(() => Studio.ToggleRecordingCommand.Execute(null));
 
     /// <summary>
     /// Does nothing when there is no running application, for example in tests.

@@ -1,5 +1,5 @@
-using System.ComponentModel;
 using System.Windows;
+using Oblezo.App.Services;
 using Oblezo.App.ViewModels;
 
 namespace Oblezo.App.Views;
@@ -11,9 +11,15 @@ public partial class MainWindow : Window
     /// </summary>
     private bool _quitting;
 
+    /// <summary>Created the first time the window goes to the tray.</summary>
+    private TrayIconController? _tray;
+
     public MainWindow()
     {
         InitializeComponent();
+        ShowAccountText();
+        // The licence may change on a background refresh, so the text is marshalled to the window.
+        LicenseManager.Current.PremiumChanged += (_, _) => Dispatcher.BeginInvoke(ShowAccountText);
     }
 
     private MainViewModel? ViewModel => DataContext as MainViewModel;
@@ -21,6 +27,7 @@ public partial class MainWindow : Window
     /// <summary>Shows the window again (from the tray or a second launch) and brings it forward.</summary>
     public void BringToFront()
     {
+        _tray?.Hide();
         Show();
         if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
         Activate();
@@ -30,19 +37,71 @@ public partial class MainWindow : Window
         Focus();
     }
 
-    /// <summary>Closes the window and the application without asking.</summary>
+    /// <summary>
+    /// Closes the window and the application without asking. Closing the last window would shut
+    /// the application down with exit code 0 at once; the shutdown is posted instead, so a caller
+    /// that shuts down with its own code right after (the self-test) keeps it.
+    /// </summary>
     public void QuitNow()
     {
         _quitting = true;
+        Application.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
         Close();
+        Dispatcher.BeginInvoke(() => Application.Current.Shutdown());
     }
 
-    protected override void OnClosing(CancelEventArgs e)
+    /// <summary>
+    /// Closing asks whether to quit or to stay in the tray; Escape or closing the question counts
+    /// as quitting.
+    /// </summary>
+    protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
     {
         base.OnClosing(e);
+        if (_quitting || e.Cancel) return;
+
+        if (CloseChoiceWindow.Show(this) == CloseChoiceResult.Minimize)
+        {
+            e.Cancel = true;
+            HideToTray();
+            return;
+        }
+
+        _quitting = true;
     }
 
-    private void Account_Click(object sender, RoutedEventArgs e) => PremiumWindow.Show(this);
+    protected override void OnClosed(EventArgs e)
+    {
+        _tray?.Dispose();
+        _tray = null;
+        base.OnClosed(e);
+    }
+
+    private void HideToTray()
+    {
+        if (_tray is null)
+        {
+            _tray = new TrayIconController();
+            _tray.RestoreRequested += (_, _) => BringToFront();
+            _tray.ExitRequested += (_, _) => QuitNow();
+            // The same Premium gate as the recording hotkeys.
+            _tray.RecordMicRequested += (_, _) => ViewModel?.ToggleMicRecordingIfPremium();
+            _tray.RecordPcRequested += (_, _) => ViewModel?.ToggleSystemRecordingIfPremium();
+        }
+
+        if (ViewModel is { } vm)
+            _tray.SetRecordingLabels(vm.MicRecordHotkey.DisplayText, vm.SystemRecordHotkey.DisplayText);
+        _tray.Show();
+        Hide();
+    }
+
+    private void ShowAccountText() => AccountButton.Content = LicenseManager.Current.AccountButtonText;
+
+    private void Account_Click(object sender, RoutedEventArgs e)
+    {
+        PremiumWindow.Show(this);
+        // Signing in or out changes the button's text.
+        ShowAccountText();
+    }
 
     private void Settings_Click(object sender, RoutedEventArgs e) => SettingsWindow.Show(this);
 
@@ -50,5 +109,10 @@ public partial class MainWindow : Window
 
     private void Roadmap_Click(object sender, RoutedEventArgs e) => RoadmapWindow.Show(this);
 
-    private void Broadcast_Click(object sender, RoutedEventArgs e) => BroadcastWindow.Show(this);
+    /// <summary>The device lists are read again each time the broadcast window opens.</summary>
+    private void Broadcast_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel?.RefreshVirtualCableStatusCommand.Execute(null);
+        BroadcastWindow.Show(this);
+    }
 }
