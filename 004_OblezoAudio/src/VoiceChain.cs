@@ -63,13 +63,13 @@ public sealed class VoiceChain : IDisposable
         // +100 is an octave up, -100 an octave down.
         _pitch.PitchRatio = (float)Math.Pow(2, Math.Clamp(e.Pitch, -100, 100) / 100);
         _effects.Set(e);
-        // Timbre tilts the spectrum around 1 kHz, up to ±12 dB in the highs; Sub adds weight under
-        // the voice.
+        // Timbre tilts the spectrum: up to ±12 dB above 2 kHz and half as much, the other way,
+        // under 300 Hz. Sub adds weight under the voice.
         var timbre = Math.Clamp(e.Timbre, -100, 100);
         var sub = Math.Clamp(e.Sub, 0, 100);
         _timbre.Set(
         [
-            new EqBandSettings { Kind = EqBandKind.LowShelf, Hz = 300, GainDb = (-timbre * 0.06) + (sub * 0.06), Q = 0.71 },
+            new EqBandSettings { Kind = EqBandKind.LowShelf, Hz = 300, GainDb = (-timbre * 0.06) + (sub * 0.04), Q = 0.71 },
             new EqBandSettings { Kind = EqBandKind.HighShelf, Hz = 2000, GainDb = timbre * 0.12, Q = 0.71 },
         ], timbre != 0 || sub > 0);
         _filter.Filter = e.Filter;
@@ -101,7 +101,6 @@ public sealed class VoiceChain : IDisposable
     /// </summary>
     private sealed class EffectStage : ISampleProvider
     {
-        private const int ModLength = 1024;
         private const int WhisperSize = 256;
         private const int WhisperHop = WhisperSize / 2;
 
@@ -111,7 +110,9 @@ public sealed class VoiceChain : IDisposable
         private readonly Layer[] _choir;
         private readonly Layer _sub;
         private readonly float[][] _mod;
+        private readonly int _modLength;
         private readonly float[][] _comb;
+        private readonly float[][] _robotComb;
         private readonly float[][] _echo;
         private readonly float[] _whisperIn = new float[WhisperSize];
         private readonly float[] _whisperOut = new float[WhisperSize];
@@ -130,7 +131,7 @@ public sealed class VoiceChain : IDisposable
         private float _envelope;
 
         private sealed record Settings(
-            float Choir, float Sub, float Wobble, float Vibrato, float VibratoHz, float Robot, float RobotHz,
+            float Makeup, float Choir, float Sub, float Wobble, float Vibrato, float VibratoHz, float Robot, float RobotHz, int RobotDelay,
             float Metal, int MetalDelay, float Whisper, float Drive, float Echo, int EchoDelay);
 
         public EffectStage(ISampleProvider source)
@@ -142,8 +143,11 @@ public sealed class VoiceChain : IDisposable
             _choir = [new Layer(source.WaveFormat, 0.97f, 0.031), new Layer(source.WaveFormat, 1.035f, 0.053)];
             _sub = new Layer(source.WaveFormat, 0.5f, 0);
             _subLow = new float[_channels];
-            _mod = NewLines(ModLength);
-            _comb = NewLines(4096);
+            // Room for the deepest wobble plus vibrato (about 14 ms), and for a comb at 20 Hz.
+            _modLength = _rate / 40;
+            _mod = NewLines(_modLength);
+            _comb = NewLines((_rate / 20) + 1);
+            _robotComb = NewLines((_rate / 20) + 1);
             _echo = NewLines(2 * _rate);
             _envelopeFall = MathF.Exp(-1f / (0.030f * _rate));
             for (var n = 0; n < WhisperSize; n++)
@@ -158,7 +162,7 @@ public sealed class VoiceChain : IDisposable
                 // 2-6 kHz breath is lifted.
                 var hz = k * (float)_rate / WhisperSize;
                 var weight = Math.Clamp((hz - 150f) / 450f, 0.03f, 1f);
-                _breath[k] = weight * (hz is > 1800 and < 6000 ? 2.2f : 1.2f);
+                _breath[k] = weight * (hz is > 1800 and < 6000 ? 4f : 1.5f);
             }
         }
 
@@ -170,8 +174,11 @@ public sealed class VoiceChain : IDisposable
         {
             static float Amount(double value) => (float)(Math.Clamp(value, 0, 100) / 100);
             _settings = e.IsNeutral ? null : new Settings(
+                // The two crossfaded grain heads of the pitch shifter lose about 2.4 dB on a voice.
+                Math.Abs(e.Pitch) >= 0.5 ? 1.32f : 1f,
                 Amount(e.Choir), Amount(e.Sub), Amount(e.Wobble), Amount(e.Vibrato),
-                (float)Math.Clamp(e.VibratoHz, 1, 20), Amount(e.Robot), (float)Math.Clamp(e.RobotHz, 10, 2000),
+                (float)Math.Clamp(e.VibratoHz, 1, 20), Amount(e.Robot), (float)Math.Clamp(e.RobotHz, 20, 2000),
+                (int)(_rate / Math.Clamp(e.RobotHz, 20, 2000)),
                 Amount(e.Metal), (int)(_rate / Math.Clamp(e.MetalHz, 20, 4000)), Amount(e.Whisper),
                 Amount(e.Drive), Amount(e.Echo), (int)(_rate * Math.Clamp(e.EchoMs, 20, 1900) / 1000));
         }
@@ -206,19 +213,23 @@ public sealed class VoiceChain : IDisposable
             var vibratoDepth = s.Vibrato * 0.035 * _rate / (2 * Math.PI * s.VibratoHz);
             var subLowpass = 1f - MathF.Exp(-2 * MathF.PI * 400 / _rate);
             var driveAmount = 1f + (s.Drive * 6f);
-            var driveNormalize = 1f / MathF.Tanh(driveAmount);
+            // Saturation fills the waveform out, so it is trimmed back by up to 5 dB.
+            var driveNormalize = 1f / MathF.Tanh(driveAmount) / (1 + (0.8f * s.Drive));
             var combFeedback = 0.6f + (0.3f * s.Metal);
-            var combWet = MathF.Sqrt(1 - (combFeedback * combFeedback)) * 1.6f;
+            var combWet = MathF.Sqrt(1 - (combFeedback * combFeedback)) * 1.2f;
             var echoFeedback = 0.2f + (0.4f * s.Echo);
+            var whisperDry = MathF.Sqrt(1 - s.Whisper);
+            var whisperWet = MathF.Sqrt(s.Whisper);
 
             for (var frame = 0; frame < read / _channels; frame++)
             {
                 var wobble = Math.Sin(_wobblePhase);
                 var vibrato = Math.Sin(_vibratoPhase);
                 var delay = 1 + (wobbleDepth * (1 + wobble)) + (vibratoDepth * (1 + vibrato));
-                var ring = (float)Math.Sin(_robotPhase);
+                // A square carrier: sidebands all the way up, the buzz of a machine.
+                var ring = _robotPhase < Math.PI ? 1f : -1f;
                 // Tremolo follows the vibrato; the wobble also flutters the level.
-                var gain = (float)(1 - (s.Vibrato * 0.45 * (0.5 + (0.5 * vibrato))) - (s.Wobble * 0.35 * (0.5 + (0.5 * wobble))));
+                var gain = s.Makeup * (float)(1 - (s.Vibrato * 0.45 * (0.5 + (0.5 * vibrato))) - (s.Wobble * 0.35 * (0.5 + (0.5 * wobble))));
                 var index = offset + (frame * _channels);
 
                 var mono = 0f;
@@ -235,7 +246,7 @@ public sealed class VoiceChain : IDisposable
                     {
                         // The octave below, kept to its lows so it rumbles under the voice.
                         _subLow[c] += (_scratch[(2 * read) + n] - _subLow[c]) * subLowpass;
-                        x += _subLow[c] * s.Sub * 1.4f;
+                        x += _subLow[c] * s.Sub * 0.6f;
                     }
 
                     if (s.Wobble > 0 || s.Vibrato > 0)
@@ -243,15 +254,20 @@ public sealed class VoiceChain : IDisposable
                         // A moving delay bends the pitch up and down.
                         var line = _mod[c];
                         line[_modPos] = x;
-                        var at = _modPos - delay + ModLength;
+                        var at = _modPos - delay + _modLength;
                         var i0 = (int)at;
                         var frac = (float)(at - i0);
-                        x = line[i0 % ModLength] + ((line[(i0 + 1) % ModLength] - line[i0 % ModLength]) * frac);
+                        x = line[i0 % _modLength] + ((line[(i0 + 1) % _modLength] - line[i0 % _modLength]) * frac);
                     }
 
                     if (s.Robot > 0)
                     {
-                        x += ((x * ring * 1.3f) - x) * s.Robot;
+                        // Ring modulated, then rung through a comb tuned to RobotHz: the machine
+                        // buzzes on one note.
+                        var line = _robotComb[c];
+                        var y = (x * ring) + (0.5f * line[(_combPos - s.RobotDelay + line.Length) % line.Length]);
+                        line[_combPos] = y;
+                        x += ((y * 0.95f) - x) * s.Robot;
                     }
 
                     if (s.Metal > 0)
@@ -270,10 +286,11 @@ public sealed class VoiceChain : IDisposable
 
                 if (s.Whisper > 0)
                 {
-                    var breath = Whisper(mono / _channels);
+                    // Equal-power crossfade: breath and voice do not correlate, so their powers add.
+                    var breath = Whisper(mono / _channels) * whisperWet;
                     for (var c = 0; c < _channels; c++)
                     {
-                        buffer[index + c] += (breath - buffer[index + c]) * s.Whisper;
+                        buffer[index + c] = (buffer[index + c] * whisperDry) + breath;
                     }
                 }
 
@@ -306,7 +323,7 @@ public sealed class VoiceChain : IDisposable
                     buffer[index + c] = Math.Clamp(x, -1f, 1f);
                 }
 
-                _modPos = (_modPos + 1) % ModLength;
+                _modPos = (_modPos + 1) % _modLength;
                 _combPos = (_combPos + 1) % _comb[0].Length;
                 _echoPos = (_echoPos + 1) % _echo[0].Length;
                 _wobblePhase = (_wobblePhase + (2 * Math.PI * 8 / _rate)) % (2 * Math.PI);
