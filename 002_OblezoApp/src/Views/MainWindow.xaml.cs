@@ -109,10 +109,14 @@ public partial class MainWindow : Window
 
     private void Roadmap_Click(object sender, RoutedEventArgs e) => RoadmapWindow.Show(this);
 
-    /// <summary>The device lists are read again each time the broadcast window opens.</summary>
+    /// <summary>
+    /// The device lists are read the first time the broadcast window opens (reading them applies
+    /// the outputs again); its "Actualiser" button reads them again.
+    /// </summary>
     private void Broadcast_Click(object sender, RoutedEventArgs e)
     {
-        ViewModel?.RefreshVirtualCableStatusCommand.Execute(null);
+        if (ViewModel is { DeviceSettings.SpeakerDevices.Count: 0 } vm)
+            vm.RefreshVirtualCableStatusCommand.Execute(null);
         BroadcastWindow.Show(this);
     }
 }
