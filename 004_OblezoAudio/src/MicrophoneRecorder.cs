@@ -18,8 +18,19 @@ public sealed class MicrophoneRecorder : IDisposable
         if (IsRecording) return;
         _stoppedSignal.Reset();
         OutputPath = outputPath;
-        // Without a device, WasapiCapture uses the system default capture endpoint.
-        _capture = device is null ? new WasapiCapture() : new WasapiCapture(device);
+        // NAudio raises RecordingStopped through the creating thread's context, which Stop blocks
+        // (the UI thread): made without one, the capture closes the file on its own thread.
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        try
+        {
+            // Without a device, WasapiCapture uses the system default capture endpoint.
+            _capture = device is null ? new WasapiCapture() : new WasapiCapture(device);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
         _writer = new WaveFileWriter(outputPath, _capture.WaveFormat);
         _capture.DataAvailable += OnDataAvailable;
         _capture.RecordingStopped += OnRecordingStopped;

@@ -22,8 +22,19 @@ public sealed class SystemAudioRecorder : IDisposable
         if (_isRecording) return;
         _stoppedSignal.Reset();
         OutputPath = outputPath;
-        // Without a device, loopback captures the system default playback endpoint.
-        _capture = device is null ? new WasapiLoopbackCapture() : new WasapiLoopbackCapture(device);
+        // NAudio raises RecordingStopped through the creating thread's context, which Stop blocks
+        // (the UI thread): made without one, the capture closes the file on its own thread.
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        try
+        {
+            // Without a device, loopback captures the system default playback endpoint.
+            _capture = device is null ? new WasapiLoopbackCapture() : new WasapiLoopbackCapture(device);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
         _writer = new WaveFileWriter(outputPath, _capture.WaveFormat);
         _capture.DataAvailable += OnDataAvailable;
         _capture.RecordingStopped += OnRecordingStopped;
