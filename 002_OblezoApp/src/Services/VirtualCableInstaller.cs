@@ -26,10 +26,12 @@ public static class VirtualCableInstaller
         Directory.CreateDirectory(folder);
 
         var zip = Path.Combine(folder, "VBCABLE_Driver_Pack.zip");
-        await using (var download = await Http.GetStreamAsync(DriverPackUrl))
+        // Resumed off the caller's context: the --install-vbcable mode waits for this task on the
+        // UI thread, which could then never run the rest.
+        await using (var download = await Http.GetStreamAsync(DriverPackUrl).ConfigureAwait(false))
         await using (var file = File.Create(zip))
         {
-            await download.CopyToAsync(file);
+            await download.CopyToAsync(file).ConfigureAwait(false);
         }
         var extracted = Path.Combine(folder, "pack");
         ZipFile.ExtractToDirectory(zip, extracted);
