@@ -304,6 +304,7 @@ public partial class App : Application
         // Null-conditional calls are needed because a second instance or install run exits before
         // any of these objects exist.
         _mainViewModel?.PushToTalk.Dispose();
+        _mainViewModel?.Studio.Dispose();
         _mainViewModel?.DeviceSettings.RestoreSystemDefaultMicOnExit();
         _hotkeyManager?.Dispose();
         _engine?.Dispose();

@@ -51,6 +51,15 @@ public static class AudioFileFactory
         {
             source = stream.ToSampleProvider();
         }
+        catch (ArgumentException) when (stream.WaveFormat is WaveFormatExtraData { Encoding: WaveFormatEncoding.Extensible, ExtraData.Length: >= 8 } extensible)
+        {
+            // WAVE_FORMAT_EXTENSIBLE (24-bit and multichannel WAVs): its sub-format, after the
+            // valid bits and the channel mask, says whether the samples are PCM (1) or float (3).
+            var format = extensible.ExtraData[6] == 3
+                ? WaveFormat.CreateIeeeFloatWaveFormat(extensible.SampleRate, extensible.Channels)
+                : new WaveFormat(extensible.SampleRate, extensible.BitsPerSample, extensible.Channels);
+            source = new RawSourceWaveStream(stream, format).ToSampleProvider();
+        }
         catch (ArgumentException ex)
         {
             // An encoding with no sample converter (ADPCM, µ-law...).

@@ -50,6 +50,23 @@ public sealed class AudioFileTests : IDisposable
     }
 
     [Fact]
+    public void ExtensibleWavOf24BitsDecodes()
+    {
+        var path = Path.Combine(_folder, "24bits.wav");
+        using (var writer = new WaveFileWriter(path, new WaveFormatExtensible(48000, 24, 2)))
+        {
+            var tone = new SignalGenerator(48000, 2) { Gain = 0.5, Frequency = 440 }.Take(TimeSpan.FromSeconds(0.5));
+            var buffer = new float[48000];
+            writer.WriteSamples(buffer, 0, tone.Read(buffer, 0, buffer.Length));
+        }
+
+        using var opened = AudioFileFactory.Open(path);
+        var samples = new float[48000];
+        Assert.Equal(48000, opened.Source.Read(samples, 0, samples.Length));
+        Assert.InRange(samples.Max(), 0.49f, 0.51f);
+    }
+
+    [Fact]
     public void UndecodableFilesThrowWhatTheImportCatches()
     {
         var garbage = new byte[2000];
