@@ -12,7 +12,12 @@ public sealed class MicrophoneRecorder : IDisposable
     public bool IsRecording { get; private set; }
     public string? OutputPath { get; private set; }
 
-    public void Start(string outputPath, MMDevice? device = null)
+    // Without a device, WasapiCapture uses the system default capture endpoint.
+    public void Start(string outputPath, MMDevice? device = null) =>
+        Start(outputPath, () => device is null ? new WasapiCapture() : new WasapiCapture(device));
+
+    /// <summary>Records from the capture that <paramref name="createCapture"/> makes (a loopback for SystemAudioRecorder).</summary>
+    internal void Start(string outputPath, Func<WasapiCapture> createCapture)
     {
         // A second Start while recording is ignored, keeping the first file and capture.
         if (IsRecording) return;
@@ -24,8 +29,7 @@ public sealed class MicrophoneRecorder : IDisposable
         SynchronizationContext.SetSynchronizationContext(null);
         try
         {
-            // Without a device, WasapiCapture uses the system default capture endpoint.
-            _capture = device is null ? new WasapiCapture() : new WasapiCapture(device);
+            _capture = createCapture();
         }
         finally
         {
