@@ -51,9 +51,6 @@ internal interface IPolicyConfig
 
     // Not PreserveSig: a failing HRESULT surfaces as a COMException.
     void SetDefaultEndpoint([MarshalAs(UnmanagedType.LPWStr)] string deviceId, ERole role);
-
-    [PreserveSig]
-    int SetEndpointVisibility([MarshalAs(UnmanagedType.LPWStr)] string deviceId, bool visible);
 }
 
 /// <summary>The COM class that implements IPolicyConfig.</summary>

@@ -159,7 +159,6 @@ public sealed class VoiceChainTests
 
         var source = File.ReadAllText(Path.Combine(dir.FullName, "002_OblezoApp/src/ViewModels/VoiceWorkshopViewModel.cs"));
         var table = source[source.IndexOf("BuiltIns =")..];
-        var aliases = new Dictionary<string, string> { ["Walkie"] = "Radio", ["Phone"] = "Telephone", ["Muffled"] = "GasMask" };
         return [.. Regex.Matches(table[..table.IndexOf("];")], @"new VoiceEffect \{([^}]*)\}").Select(m =>
         {
             var effect = new VoiceEffect();
@@ -170,7 +169,7 @@ public sealed class VoiceChainTests
                 property.SetValue(effect, key switch
                 {
                     "Name" => value.Trim('"'),
-                    "Filter" => Enum.Parse<VoiceFilter>(aliases.GetValueOrDefault(value[12..], value[12..])),
+                    "Filter" => Enum.Parse<VoiceFilter>(value[12..]),
                     _ => (object)double.Parse(value, System.Globalization.CultureInfo.InvariantCulture),
                 });
             }

@@ -135,7 +135,7 @@ namespace Oblezo.App.Services
                 b.Route = SoundRoute.OnlyMe;
                 Check("réglage « qui entend ce son » enregistré dans le son",
                     b.Model.Route == SoundRoute.OnlyMe, "");
-                // The route is set back to Both so that later broadcast checks on b are not
+                // The route is set back to Everyone so that later broadcast checks on b are not
                 // limited to the monitor.
                 b.Route = SoundRoute.Everyone;
 
