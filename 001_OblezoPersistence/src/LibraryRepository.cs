@@ -17,7 +17,8 @@ public sealed class LibraryRepository : IDisposable
         // Creates the parent folder first so opening the database file doesn't fail on a missing
         // directory.
         Directory.CreateDirectory(Path.GetDirectoryName(databasePath)!);
-        _db = new LiteDatabase(databasePath);
+        // LiteDB's default mapper would read "" back as null and trim spaces: texts stay as saved.
+        _db = new LiteDatabase(databasePath, new BsonMapper { EmptyStringToNull = false, TrimWhitespace = false });
         _clips = _db.GetCollection<SoundClip>("clips");
         _settings = _db.GetCollection<BsonDocument>("settings");
         _boards = _db.GetCollection<Board>("boards");

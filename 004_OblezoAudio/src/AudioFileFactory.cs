@@ -1,4 +1,5 @@
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 using NVorbis;
 
 namespace Oblezo.Audio;
@@ -102,7 +103,7 @@ public static class AudioFileFactory
 }
 
 /// <summary>
-/// An opened audio file: its samples, length and seek. Disposing closes the file.
+/// An opened audio file: its samples (one or two channels), length and seek. Disposing closes the file.
 /// </summary>
 public sealed class OpenedAudioFile : IDisposable
 {
@@ -111,7 +112,8 @@ public sealed class OpenedAudioFile : IDisposable
 
     internal OpenedAudioFile(ISampleProvider source, TimeSpan totalTime, Action<TimeSpan> seek, Action close)
     {
-        Source = source;
+        // Wider sources (5.1 from videos) keep their front pair, so callers get mono or stereo.
+        Source = source.WaveFormat.Channels > 2 ? new MultiplexingSampleProvider([source], 2) : source;
         TotalTime = totalTime;
         _seek = seek;
         _close = close;

@@ -67,6 +67,39 @@ public sealed class AudioFileTests : IDisposable
     }
 
     [Fact]
+    public void SixChannelWavKeepsItsFrontPairWhenImportedAndMixed()
+    {
+        // 48 kHz 5.1: a 0.5 tone in front left, 0.25 in front right, 0.9 in the four others.
+        var path = Path.Combine(_folder, "5.1.wav");
+        float[] gains = [0.5f, 0.25f, 0.9f, 0.9f, 0.9f, 0.9f];
+        using (var writer = new WaveFileWriter(path, new WaveFormat(48000, 16, 6)))
+        {
+            var samples = new float[24000 * 6];
+            for (var i = 0; i < samples.Length; i++)
+                samples[i] = gains[i % 6] * MathF.Sin(2 * MathF.PI * 440 * (i / 6) / 48000f);
+            writer.WriteSamples(samples, 0, samples.Length);
+        }
+
+        using (var opened = AudioFileFactory.Open(path))
+        {
+            Assert.Equal(2, opened.Source.WaveFormat.Channels);
+            var front = new float[48000];
+            Assert.Equal(48000, opened.Source.Read(front, 0, front.Length));
+            Assert.InRange(front.Where((_, i) => i % 2 == 0).Max(), 0.49f, 0.51f);
+            Assert.InRange(front.Where((_, i) => i % 2 == 1).Max(), 0.24f, 0.26f);
+        }
+
+        var sound = new CachedSound(path);
+        Assert.InRange(sound.Data.Where((_, i) => i % 2 == 1).Max(), 0.23f, 0.27f);
+
+        // The studio's mixdown, denoise included.
+        var mix = Path.Combine(_folder, "mix.wav");
+        StudioMixer.Mixdown([new MixTrackSpec(path, 0, 100, 100, 0, 0, 0, 0, 50, 0)], mix, 100);
+        using var mixed = AudioFileFactory.Open(mix);
+        Assert.Equal(0.5, mixed.TotalTime.TotalSeconds, 0.02);
+    }
+
+    [Fact]
     public void UndecodableFilesThrowWhatTheImportCatches()
     {
         var garbage = new byte[2000];

@@ -29,7 +29,8 @@ public sealed class LibraryRepositoryTests : IDisposable
             Hotkey = new HotkeyBinding { Modifiers = AppModifierKeys.Control, VirtualKeyCode = 0x41, ScanCode = 30, DisplayText = "Ctrl + A" },
             Tags = ["drôle", "court"]
         };
-        var other = new SoundClip { Name = "Autre", FilePath = @"C:\Sons\autre.wav" };
+        // No category yet (""), and a name with spaces: both read back as saved.
+        var other = new SoundClip { Name = " Autre ", FilePath = @"C:\Sons\autre.wav" };
         var board = new Board { Name = "Jeu", SoundClipIds = [other.Id, clip.Id] };
 
         using (var repository = new LibraryRepository(DbPath))
@@ -52,6 +53,8 @@ public sealed class LibraryRepositoryTests : IDisposable
             Assert.Equal(SoundRoute.OnlyOthers, loaded.Route);
             Assert.Equal(PlaybackMode.Loop, loaded.PlaybackMode);
             Assert.True(loaded.IsFavorite);
+            var loadedOther = repository.GetAllClips().Single(c => c.Id == other.Id);
+            Assert.Equal(("", " Autre "), (loadedOther.Category, loadedOther.Name));
             Assert.Equal([other.Id, clip.Id], repository.GetAllBoards().Single().SoundClipIds);
 
             repository.DeleteClip(clip.Id);

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
 using Oblezo.App.Services;
 using OblezoServer;
 
@@ -35,6 +36,27 @@ public sealed class ServicesTests : IAsyncLifetime
         Assert.False(account.IsSignedIn);
         Assert.False(account.IsPremium);
         Assert.Equal("Compte Cyrilio", account.AccountButtonText);
+    }
+
+    [Fact]
+    public async Task AServerThatAnswersPremiumThroughTheSettingGivesNoPremium()
+    {
+        // A server of one's own that grants Premium to any sign-in.
+        await using var granting = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        granting.MapPost("/api/login", () => new { token = "x", premium = true });
+        await granting.StartAsync();
+        Environment.SetEnvironmentVariable("OBLEZO_SERVER", granting.Urls.First());
+        var account = LicenseManager.Current;
+        try
+        {
+            Assert.True((await account.LoginAsync("moi@exemple.fr", "mot de passe")).Ok);
+            Assert.False(account.IsPremium);
+        }
+        finally
+        {
+            await account.LogoutAsync();
+            Environment.SetEnvironmentVariable("OBLEZO_SERVER", _server.Urls.First());
+        }
     }
 
     [Fact]

@@ -11,9 +11,9 @@ namespace Oblezo.App.Services;
 public sealed record LoginResult(bool Ok, string Message);
 
 /// <summary>
-/// The user's account. Premium comes only from the account server's answer in this session
-/// (sign-in or refresh); nothing stored on this PC grants it. The session token is kept so the
-/// account server can be asked again at the next start.
+/// The user's account. Premium comes only from the maker's account server's answer in this session
+/// (sign-in or refresh); nothing stored on this PC, and no server named by OBLEZO_SERVER, grants it.
+/// The session token is kept so the account server can be asked again at the next start.
 /// </summary>
 public sealed class LicenseManager
 {
@@ -78,7 +78,7 @@ public sealed class LicenseManager
 
             _token = token;
             Email = answer.Email ?? email;
-            IsPremium = answer.Premium;
+            IsPremium = answer.Premium && ServerAddresses.AccountGrantsPremium;
             SaveSession();
             PremiumChanged?.Invoke(this, EventArgs.Empty);
             return new LoginResult(true, answer.Message ?? (IsPremium ? "Connecté. Merci pour ton soutien !" : "Connecté."));
@@ -120,7 +120,7 @@ public sealed class LicenseManager
             if (!response.IsSuccessStatusCode || _token != token) return;
 
             var answer = await ReadAnswer(response);
-            bool premium = answer?.Premium == true;
+            bool premium = answer?.Premium == true && ServerAddresses.AccountGrantsPremium;
             if (premium == IsPremium) return;
             IsPremium = premium;
             PremiumChanged?.Invoke(this, EventArgs.Empty);

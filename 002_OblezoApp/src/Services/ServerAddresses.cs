@@ -5,7 +5,8 @@ namespace Oblezo.App.Services;
 /// <summary>
 /// Where the account, update and report services live. The environment variable OBLEZO_SERVER
 /// (for example http://127.0.0.1:5080) sends all three to one other server, such as the local
-/// stand-in in stubs/OblezoServer; without it they use the maker's addresses.
+/// stand-in in stubs/OblezoServer; without it they use the maker's addresses. Premium comes from the
+/// maker's account server alone: while the variable is set, no answer grants it.
 /// </summary>
 internal static class ServerAddresses
 {
@@ -13,7 +14,12 @@ internal static class ServerAddresses
 
     public static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
-    public static Uri Account => Resolve("https://cyrilio.example/");
+    private const string MakersAccount = "https://cyrilio.example/";
+
+    public static Uri Account => Resolve(MakersAccount);
+
+    /// <summary>True only when the account service is the maker's: no other server grants Premium.</summary>
+    public static bool AccountGrantsPremium => Account == new Uri(MakersAccount);
 
     public static Uri Updates => Resolve("https://cyrilio.example/oblezo/");
 

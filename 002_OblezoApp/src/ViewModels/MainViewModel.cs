@@ -1486,7 +1486,7 @@ public sealed partial class MainViewModel : ObservableObject
                 board.SoundClipIds.Add(clip.Id);
                 _repository.UpsertBoard(board);
             }
-            else if (!shouldContain && currentlyContains)
+            else if (!shouldContain && alreadyIn.Contains(board.Id))
             {
                 board.SoundClipIds.Remove(clip.Id);
                 _repository.UpsertBoard(board);
