@@ -26,7 +26,7 @@ public sealed class DeviceDiscoveryService : IMMNotificationClient, IDisposable
         // Only active endpoints are listed, so disabled or unplugged devices never appear.
         foreach (MMDevice device in _enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
         {
-            list.Add(new OutputDeviceInfo(device.ID, device.FriendlyName, IsVirtualCableName(device.FriendlyName)));
+            using (device) list.Add(new OutputDeviceInfo(device.ID, device.FriendlyName, IsVirtualCableName(device.FriendlyName)));
         }
         return list;
     }
@@ -38,7 +38,7 @@ public sealed class DeviceDiscoveryService : IMMNotificationClient, IDisposable
     {
         try
         {
-            var device = _enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            using var device = _enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
             return new OutputDeviceInfo(device.ID, device.FriendlyName, IsVirtualCableName(device.FriendlyName));
         }
         catch (System.Runtime.InteropServices.COMException)
@@ -60,7 +60,7 @@ public sealed class DeviceDiscoveryService : IMMNotificationClient, IDisposable
         var list = new List<OutputDeviceInfo>();
         foreach (MMDevice device in _enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
         {
-            list.Add(new OutputDeviceInfo(device.ID, device.FriendlyName, false));
+            using (device) list.Add(new OutputDeviceInfo(device.ID, device.FriendlyName, false));
         }
         return list;
     }
@@ -72,7 +72,7 @@ public sealed class DeviceDiscoveryService : IMMNotificationClient, IDisposable
     {
         try
         {
-            var device = _enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
+            using var device = _enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
             return new OutputDeviceInfo(device.ID, device.FriendlyName, false);
         }
         catch (System.Runtime.InteropServices.COMException)
@@ -89,7 +89,7 @@ public sealed class DeviceDiscoveryService : IMMNotificationClient, IDisposable
     {
         try
         {
-            var device = _enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia);
+            using var device = _enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia);
             return new OutputDeviceInfo(device.ID, device.FriendlyName, false);
         }
         catch (System.Runtime.InteropServices.COMException)

@@ -28,8 +28,8 @@ public sealed class CachedSound
         }
         else if (source.WaveFormat.Channels > 2)
         {
-            source = new StereoToMonoSampleProvider(source);
-            source = new MonoToStereoSampleProvider(source);
+            // Wider sources keep their front pair.
+            source = new MultiplexingSampleProvider([source], 2);
         }
 
         if (source.WaveFormat.SampleRate != CanonicalFormat.SampleRate)
@@ -81,9 +81,9 @@ public sealed class CachedSoundReader : ISampleProvider
             var available = data.Length - _position;
             if (available <= 0)
             {
-                // A non-looping reader returns fewer samples than asked at the end, and zero on
-                // every later read.
-                if (!_loop)
+                // A non-looping reader, or a loop of an empty sound, returns fewer samples than
+                // asked at the end, and zero on every later read.
+                if (!_loop || data.Length == 0)
                 {
                     Finished = true;
                     break;

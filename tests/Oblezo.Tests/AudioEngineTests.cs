@@ -74,6 +74,10 @@ public sealed class AudioEngineTests : IDisposable
         Assert.False(Ended(loop));
         Assert.True(WaitEnded(loop, 3000));
         Assert.InRange((DateTime.UtcNow - stopAt).TotalSeconds, 0.3, 2.5);
+
+        // A loop of an empty sound has nothing to repeat: it ends instead of holding the audio thread.
+        var empty = _engine.PlaySound(new SoundClip { FilePath = Wav(Path.Combine(_folder, "vide.wav"), 0, Tone), PlaybackMode = PlaybackMode.Loop });
+        Assert.True(WaitEnded(empty, 1000));
     }
 
     [Fact]

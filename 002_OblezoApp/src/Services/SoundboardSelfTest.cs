@@ -51,8 +51,9 @@ namespace Oblezo.App.Services
             // On la capte ici pour ne plus tester l'application à l'aveugle.
             var bindings = new BindingErrors();
             // Refresh comes before adding the listener so that the raised level below applies to
-            // this listener. Errors are collected from here until the end of the run.
+            // this listener. Errors are collected from here until the binding check at the end.
             PresentationTraceSources.Refresh();
+            var bindingLevel = PresentationTraceSources.DataBindingSource.Switch.Level;
             PresentationTraceSources.DataBindingSource.Listeners.Add(bindings);
             PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Error;
 
@@ -995,6 +996,8 @@ namespace Oblezo.App.Services
                 .Where(l => !l.Contains("ContentAlignment"))
                 .Where(l => !l.Contains("AncestorType='System.Windows.Controls.TextBox'"))
                 .Distinct().ToList();
+            PresentationTraceSources.DataBindingSource.Listeners.Remove(bindings);
+            PresentationTraceSources.DataBindingSource.Switch.Level = bindingLevel;
             Check("aucune erreur de liaison dans l'interface", bindingErrors.Count == 0,
                 $"{bindingErrors.Count} erreur(s)");
             log.AddRange(bindingErrors.Take(15).Select(l => "       " + l));

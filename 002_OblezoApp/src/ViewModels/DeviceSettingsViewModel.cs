@@ -190,6 +190,7 @@ public sealed partial class DeviceSettingsViewModel : ObservableObject
         // The saved settings can change here, because the original recording device is recorded or
         // cleared, so they are saved afterwards.
         ApplySystemDefaultMic(settings, broadcastDeviceForMic);
+        broadcastDeviceForMic?.Dispose();
         _repository.SaveSettings(settings);
     }
 

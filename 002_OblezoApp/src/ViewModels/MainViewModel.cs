@@ -955,13 +955,14 @@ public sealed partial class MainViewModel : ObservableObject
             return (clip, false);
         }
         catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException
-                                       or NotSupportedException or InvalidOperationException or IOException)
+                                       or NotSupportedException or InvalidOperationException or IOException
+                                       or FormatException or InvalidDataException or UnauthorizedAccessException)
         {
             // A partial copy is deleted so failed imports do not leave orphan files behind; a
             // failed delete is ignored.
             if (File.Exists(destinationPath))
             {
-                try { File.Delete(destinationPath); } catch (IOException) { }
+                try { File.Delete(destinationPath); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             }
             return (null, true);
         }

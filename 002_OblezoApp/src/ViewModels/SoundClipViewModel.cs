@@ -92,7 +92,7 @@ public sealed partial class SoundClipViewModel(
         PlaybackMode = Model.PlaybackMode;
         StopBehavior = Model.StopBehavior;
         VolumePercent = Model.Volume * 100d;
-        HotkeyText = Model.Hotkey?.DisplayText ?? NoHotkeyText;
+        ShowSavedHotkey();
     }
 
     partial void OnNameChanged(string value) => Model.Name = value;

@@ -682,9 +682,8 @@ public sealed partial class StudioViewModel : ObservableObject, IDisposable
             result = new MonoToStereoSampleProvider(result);
         else if (result.WaveFormat.Channels > 2)
         {
-            // More than two channels are downmixed to mono and then duplicated to stereo.
-            result = new StereoToMonoSampleProvider(result);
-            result = new MonoToStereoSampleProvider(result);
+            // Wider sources keep their front pair.
+            result = new MultiplexingSampleProvider([result], 2);
         }
 
         // Resampling comes after channel mapping, on at most two channels.
