@@ -100,13 +100,19 @@ public sealed class DeviceDiscoveryService : IMMNotificationClient, IDisposable
 
     public MMDevice GetDevice(string deviceId) => _enumerator.GetDevice(deviceId);
 
-    /// <summary>Null if <paramref name="deviceId"/> no longer exists (e.g. the cable was uninstalled).</summary>
+    /// <summary>
+    /// Null if <paramref name="deviceId"/> no longer exists (e.g. the cable was uninstalled) or is
+    /// not active (an unplugged headset, a disabled device), which could not be opened.
+    /// </summary>
     public MMDevice? TryGetDevice(string deviceId)
     {
         if (string.IsNullOrEmpty(deviceId)) return null;
         try
         {
-            return _enumerator.GetDevice(deviceId);
+            var device = _enumerator.GetDevice(deviceId);
+            if (device.State == DeviceState.Active) return device;
+            device.Dispose();
+            return null;
         }
         catch (System.Runtime.InteropServices.COMException)
         {

@@ -191,6 +191,7 @@ public sealed partial class DeviceSettingsViewModel : ObservableObject
         // cleared, so they are saved afterwards.
         ApplySystemDefaultMic(settings, broadcastDeviceForMic);
         broadcastDeviceForMic?.Dispose();
+        _studio.MicrophoneDeviceId = settings.MicrophoneDeviceId ?? settings.OriginalDefaultRecordingDeviceId;
         _repository.SaveSettings(settings);
     }
 
@@ -310,8 +311,9 @@ public sealed partial class DeviceSettingsViewModel : ObservableObject
         settings.MicrophoneDeviceId = NullIfDefault(SelectedMicrophoneDevice);
         settings.SystemCaptureDeviceId = NullIfDefault(SelectedSystemCaptureDevice);
 
-        // The studio receives null for "default", the same value that is persisted.
-        _studio.MicrophoneDeviceId = settings.MicrophoneDeviceId;
+        // The studio receives null for "default", the same value that is persisted; while Windows
+        // records from the cable, its microphone is the original default instead.
+        _studio.MicrophoneDeviceId = settings.MicrophoneDeviceId ?? settings.OriginalDefaultRecordingDeviceId;
         _studio.SystemCaptureDeviceId = settings.SystemCaptureDeviceId;
 
         _repository.SaveSettings(settings);

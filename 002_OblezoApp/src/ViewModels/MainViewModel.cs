@@ -1152,7 +1152,9 @@ public sealed partial class MainViewModel : ObservableObject
         settings.MicPassthroughVolume = VoiceVolumePercent / 100;
         settings.DuckingEnabled = DuckingEnabled;
         settings.DuckingPercent = DuckingPercent;
-        settings.PushToTalkKey = HasPushToTalkKey ? PushToTalkKey : null;
+        // While a key is being recorded, the placeholder leaves the saved key as it is.
+        settings.PushToTalkKey = HasPushToTalkKey ? PushToTalkKey
+            : PushToTalkKey is null ? null : settings.PushToTalkKey;
         settings.ActiveBroadcastProfile = ActiveProfile;
 
         // The active profile receives the current values, so manual tweaks are saved into that
@@ -1610,6 +1612,8 @@ public sealed partial class MainViewModel : ObservableObject
 
         _hotkeyManager.BeginRecording(binding => OnUi(() =>
         {
+            // A sound deleted while its shortcut was being recorded stays deleted.
+            if (!Clips.Contains(clip)) return;
             var window = Application.Current.MainWindow;
 
             // Un raccourci est propre à chaque action : un même Ctrl + Num 1 ne peut
