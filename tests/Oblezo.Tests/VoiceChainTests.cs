@@ -152,12 +152,12 @@ public sealed class VoiceChainTests
     internal static List<VoiceEffect> BuiltInVoices()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "002_OblezoApp")))
+        while (!Directory.Exists(Path.Combine(dir.FullName, "Oblezo.App")))
         {
             dir = dir.Parent!;
         }
 
-        var source = File.ReadAllText(Path.Combine(dir.FullName, "002_OblezoApp/src/ViewModels/VoiceWorkshopViewModel.cs"));
+        var source = File.ReadAllText(Path.Combine(dir.FullName, "Oblezo.App/ViewModels/VoiceWorkshopViewModel.cs"));
         var table = source[source.IndexOf("BuiltIns =")..];
         return [.. Regex.Matches(table[..table.IndexOf("];")], @"new VoiceEffect \{([^}]*)\}").Select(m =>
         {
