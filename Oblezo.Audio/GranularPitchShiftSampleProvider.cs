@@ -56,12 +56,12 @@ public sealed class GranularPitchShiftSampleProvider : ISampleProvider
         {
             // Chunks are capped by the 4096-sample scratch buffer, i.e. 2048 frames for stereo.
             var requested = Math.Min(totalFrames - produced, _readBuf.Length / _channels);
-            var bytesRead = _source.Read(_readBuf, 0, requested * _channels);
-            if (bytesRead == 0)
+            var samplesRead = _source.Read(_readBuf, 0, requested * _channels);
+            if (samplesRead == 0)
             {
                 break;
             }
-            var framesRead = bytesRead / _channels;
+            var framesRead = samplesRead / _channels;
 
             // Skip the granular machinery entirely when pitch is unity — clean copy that still fills the delay line.
             var pitch = Math.Clamp(PitchRatio, 0.25f, 4f);
@@ -80,7 +80,7 @@ public sealed class GranularPitchShiftSampleProvider : ISampleProvider
                 produced += framesRead;
                 // A short read means the source ran dry, so stop rather than loop on an empty
                 // source.
-                if (bytesRead < requested * _channels)
+                if (samplesRead < requested * _channels)
                 {
                     break;
                 }
@@ -139,7 +139,7 @@ public sealed class GranularPitchShiftSampleProvider : ISampleProvider
             }
 
             produced += framesRead;
-            if (bytesRead < requested * _channels)
+            if (samplesRead < requested * _channels)
             {
                 break;
             }
