@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media;
+using Oblezo.Audio;
 
 namespace Oblezo.App.Converters;
 
@@ -14,7 +15,7 @@ public sealed class SpectrumGeometryConverter : IMultiValueConverter
 {
     private const double MinHz = 20;
     private const double MaxHz = 20000;
-    private const double BinHz = 44100d / 2048;
+    private const double BinHz = 44100d / SpectrumTapSampleProvider.FftSize;
     private const double ColumnPixels = 3;
 
     public object Convert(object[] values, Type targetType, object? parameter, CultureInfo culture)

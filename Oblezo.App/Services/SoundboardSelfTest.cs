@@ -28,7 +28,7 @@ namespace Oblezo.App.Services
 
         public static async Task<int> RunAsync(MainViewModel vm, MainWindow window,
             string folder, string resultFile,
-            System.Func<AppSettings> repositorySettings, System.Action<AppSettings> repositorySettings2)
+            System.Func<AppSettings> repositorySettings, System.Action<AppSettings> saveSettings)
         {
             var log = new List<string>();
             var failures = 0;
@@ -480,7 +480,7 @@ namespace Oblezo.App.Services
                 var kept = repositorySettings();
                 kept.VoiceHotkeys["Robot"] = new HotkeyBinding
                 { Modifiers = AppModifierKeys.Alt, VirtualKeyCode = 0x52, DisplayText = "Alt + R" };
-                repositorySettings2(kept);
+                saveSettings(kept);
                 Check("raccourci d'une voix reconnu comme déjà pris",
                     workshop.VoiceUsing(new HotkeyBinding
                     { Modifiers = AppModifierKeys.Alt, VirtualKeyCode = 0x52 }, Guid.Empty)
@@ -653,7 +653,7 @@ namespace Oblezo.App.Services
                 int peakBin = Array.IndexOf(bins, bins.Max());
                 // A bin is 44100 / 2048 ≈ 21.5 Hz wide, so 1000 Hz lands near bin 46. The 30 Hz
                 // tolerance covers about one bin on each side.
-                double frequency = peakBin * 44100.0 / 2048;
+                double frequency = peakBin * 44100.0 / SpectrumTapSampleProvider.FftSize;
                 // Un son pur à 0,5 (−6 dBFS).
                 Check("le spectre montre la bonne fréquence, au bon niveau",
                     Math.Abs(frequency - 1000) < 30 && Math.Abs(bins[peakBin] - (-6)) < 2,
@@ -1016,18 +1016,18 @@ namespace Oblezo.App.Services
         /// </summary>
         private static float[] SyntheticVoice(int seconds)
         {
-            const int sample = 44100;
-            var data = new float[sample * seconds * 2];
+            const int sampleRate = 44100;
+            var data = new float[sampleRate * seconds * 2];
             double[] formants = { 700, 1200, 2600 };
             // Each formant keeps its last two outputs (y1, y2) as the state of its two-pole
             // resonator.
             var resonators = new (double y1, double y2)[formants.Length];
 
             double phase = 0;
-            for (int n = 0; n < sample * seconds; n++)
+            for (int n = 0; n < sampleRate * seconds; n++)
             {
-                double t = n / (double)sample;
-                phase += 130.0 / sample;                             // 130 Hz
+                double t = n / (double)sampleRate;
+                phase += 130.0 / sampleRate;                         // 130 Hz
                 // When phase crosses 1, it is wrapped and one unit impulse is sent. This gives 130
                 // pulses per second.
                 double pulse = phase >= 1 ? (phase -= 1, 1.0).Item2 : 0;
@@ -1037,8 +1037,8 @@ namespace Oblezo.App.Services
                 {
                     // r sets the resonance bandwidth, about 90 Hz. The filter is y = x − coeff·y1
                     // − r²·y2 with poles at the formant frequency.
-                    double r = Math.Exp(-Math.PI * 90 / sample);
-                    double coeff = -2 * r * Math.Cos(2 * Math.PI * formants[i] / sample);
+                    double r = Math.Exp(-Math.PI * 90 / sampleRate);
+                    double coeff = -2 * r * Math.Cos(2 * Math.PI * formants[i] / sampleRate);
                     double y = pulse - coeff * resonators[i].y1 - r * r * resonators[i].y2;
                     resonators[i] = (y, resonators[i].y1);
                     // Higher formants are weighted 1, 1/2 and 1/3 to give a falling spectrum.
@@ -1048,8 +1048,8 @@ namespace Oblezo.App.Services
                 double ms = (t * 1000) % 600;                        // une syllabe toutes les 0,6 s
                 // The syllable envelope is a half sine over 0–300 ms and silence from 300–600 ms.
                 // The 0.03 gain keeps the signal far below clipping.
-                double tap = ms < 300 ? Math.Sin(Math.PI * ms / 300) : 0;
-                data[n * 2] = data[n * 2 + 1] = (float)(wave * tap * 0.03);
+                double envelope = ms < 300 ? Math.Sin(Math.PI * ms / 300) : 0;
+                data[n * 2] = data[n * 2 + 1] = (float)(wave * envelope * 0.03);
             }
             return data;
         }
@@ -1388,11 +1388,11 @@ namespace Oblezo.App.Services
         /// <summary>Niveau moyen d'un son de référence après son passage dans le provider.</summary>
         internal static float Measure(NAudio.Wave.ISampleProvider provider, int skip = 22050)
         {
-            var out_ = new float[44100];
-            provider.Read(out_, 0, out_.Length);
+            var output = new float[44100];
+            provider.Read(output, 0, output.Length);
             // Only one 44100-sample read is made. The RMS covers what follows the skipped start,
             // and a short read leaves trailing zeros in the average.
-            return (float)Math.Sqrt(out_.Skip(skip).Average(v => (double)v * v));
+            return (float)Math.Sqrt(output.Skip(skip).Average(v => (double)v * v));
         }
 
         /// <summary>Gain mesuré (en dB) d'une chaîne sur un son pur à la fréquence donnée.</summary>

@@ -25,7 +25,7 @@ public sealed record BoardEntry(Guid Id, string Name, int Count)
 /// <summary>Orders clips by their position in a board's clip list.</summary>
 internal sealed class BoardOrderComparer(List<Guid> order) : IComparer
 {
-    public Int32 Compare(object? x, object? y)
+    public int Compare(object? x, object? y)
     {
         // IndexOf is a linear scan per call, so each comparison costs O(n) over the board's list.
         // A clip whose Id is absent gets -1 and sorts before every listed clip.

@@ -387,7 +387,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     partial void OnSelectedCategoryChanged(string value)
     {
-        bool isBoard = value.StartsWith("board:");
+        bool isBoard = value.StartsWith(BoardEntry.BoardKeyPrefix);
         if (isBoard && SelectedSort != SortOption.BoardOrder)
             SelectedSort = SortOption.BoardOrder;
         else if (!isBoard && SelectedSort == SortOption.BoardOrder)
@@ -444,7 +444,7 @@ public sealed partial class MainViewModel : ObservableObject
     partial void OnSelectedSortChanged(SortOption value) => ApplySort();
 
     /// <summary>Vrai quand la vue affiche un board : la grille est ordonnable à la souris.</summary>
-    public bool IsBoardSelected => SelectedCategory.StartsWith("board:");
+    public bool IsBoardSelected => SelectedCategory.StartsWith(BoardEntry.BoardKeyPrefix);
 
     /// <summary>Le réordonnancement est libre : ordre du board, non filtré, tous sons visibles.</summary>
     public bool CanReorder =>
@@ -638,7 +638,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 AllCategoriesKey => "Tous les sons",
                 FavoritesKey => "Favoris",
-                _ when SelectedCategory.StartsWith("board:") =>
+                _ when SelectedCategory.StartsWith(BoardEntry.BoardKeyPrefix) =>
                     Boards.FirstOrDefault(b => b.Key == SelectedCategory)?.Name ?? "Board",
                 _ => SelectedCategory
             };
@@ -847,8 +847,8 @@ public sealed partial class MainViewModel : ObservableObject
         {
             AllCategoriesKey => clip.Category != StudioCategory,
             FavoritesKey => clip.IsFavorite,
-            _ when SelectedCategory.StartsWith("board:") =>
-                _boardModels.FirstOrDefault(b => "board:" + b.Id == SelectedCategory)?.SoundClipIds.Contains(clip.Id) == true,
+            _ when SelectedCategory.StartsWith(BoardEntry.BoardKeyPrefix) =>
+                _boardModels.FirstOrDefault(b => BoardEntry.BoardKeyPrefix + b.Id == SelectedCategory)?.SoundClipIds.Contains(clip.Id) == true,
             _ => clip.Category == SelectedCategory
         };
 
@@ -1108,9 +1108,9 @@ public sealed partial class MainViewModel : ObservableObject
 
         // Any board key is kept here even if the board was deleted; DeleteBoard resets the
         // selection itself.
-        bool boardStillExists = currentSelection.StartsWith("board:");
+        bool isBoardKey = currentSelection.StartsWith(BoardEntry.BoardKeyPrefix);
         // A category that no longer has any clips drops the selection back to "All sounds".
-        SelectedCategory = currentSelection is FavoritesKey || boardStillExists
+        SelectedCategory = currentSelection is FavoritesKey || isBoardKey
                            || Categories.Any(c => c.Key == currentSelection)
             ? currentSelection
             : AllCategoriesKey;
@@ -1128,7 +1128,7 @@ public sealed partial class MainViewModel : ObservableObject
             Boards.Add(new BoardEntry(board.Id, board.Name, count));
         }
 
-        if (SelectedCategory.StartsWith("board:"))
+        if (SelectedCategory.StartsWith(BoardEntry.BoardKeyPrefix))
             ClipsView.Refresh();
 
         OnPropertyChanged(nameof(HeaderCountText));
@@ -1275,7 +1275,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // When a board is shown, hotkeys only fire for clips in that board, which lets one
             // combo be shared across boards.
-            if (SelectedCategory.StartsWith("board:")
+            if (SelectedCategory.StartsWith(BoardEntry.BoardKeyPrefix)
                 && (GetBoardForKey(SelectedCategory) is not { } board
                     || !board.SoundClipIds.Contains(clip.Id)))
             {
@@ -1430,7 +1430,7 @@ public sealed partial class MainViewModel : ObservableObject
         _repository.UpsertBoard(board);
         _boardModels.Add(board);
         RebuildBoards();
-        SelectedCategory = "board:" + board.Id;
+        SelectedCategory = BoardEntry.BoardKeyPrefix + board.Id;
     }
 
     [RelayCommand]
@@ -1500,7 +1500,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     public Board? GetBoardForKey(string key)
-        => key.StartsWith("board:") ? _boardModels.FirstOrDefault(b => "board:" + b.Id == key) : null;
+        => key.StartsWith(BoardEntry.BoardKeyPrefix) ? _boardModels.FirstOrDefault(b => BoardEntry.BoardKeyPrefix + b.Id == key) : null;
 
     [RelayCommand]
     private void RemoveFromCurrentBoard(SoundClipViewModel clip)

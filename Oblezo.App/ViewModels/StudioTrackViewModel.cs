@@ -255,8 +255,7 @@ public sealed partial class StudioTrackViewModel : ObservableObject
 
         if (DenoiseMix > 0)
         {
-            var denoise = new DenoiseSampleProvider(source) { Mix = (float)(DenoiseMix / 100d) };
-            source = denoise;
+            source = new DenoiseSampleProvider(source) { Mix = (float)(DenoiseMix / 100d) };
         }
 
         // The volume stage is returned separately so its level can be changed live. It comes after

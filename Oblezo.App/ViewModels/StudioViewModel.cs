@@ -284,11 +284,11 @@ public sealed partial class StudioViewModel : ObservableObject, IDisposable
             : 40;
 
     /// <summary>Durée totale du projet = fin de la piste qui finit le plus tard, et non plus la somme
-    /// — les pistes peuvent maintenant se superposer (FR4/FR5).</summary>
+    /// — les pistes peuvent maintenant se superposer.</summary>
     public TimeSpan ProjectDuration => Tracks.Count == 0 ? TimeSpan.Zero : Tracks.Max(t => t.StartOffset + t.Duration);
 
-    /// <summary>Durée totale du mix réellement exporté (FR16) — étendue des pistes audibles (ni mutées,
-    /// ni écartées par une piste en solo), désormais POSITIONNÉES par leur offset (FR12) : durée =
+    /// <summary>Durée totale du mix réellement exporté — étendue des pistes audibles (ni mutées,
+    /// ni écartées par une piste en solo), désormais POSITIONNÉES par leur offset : durée =
     /// (fin du mix) − (début du mix), pas une simple somme des durées utiles.</summary>
     public string MixDurationText
     {
@@ -444,7 +444,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDisposable
             AddTrack(dialog.FileName, Path.GetFileNameWithoutExtension(dialog.FileName));
     }
 
-    /// <summary>Ajoute un son existant de la liste comme piste de mixage (FR47) — même mécanisme que
+    /// <summary>Ajoute un son existant de la liste comme piste de mixage — même mécanisme que
     /// l'enregistrement ou l'ouverture d'un fichier, sans rien recalculer/redéfinir.</summary>
     public void LoadExistingClip(string filePath, string suggestedName) => AddTrack(filePath, suggestedName);
 
@@ -568,7 +568,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDisposable
         var mixer = new MixingSampleProvider(WaveFormat.CreateIeeeFloatWaveFormat(44100, 2)) { ReadFully = true };
         var maxEnd = TimeSpan.Zero;
 
-        // L'origine de la lecture = le début réel du mix à rejouer (FR15) : la piste la plus à
+        // L'origine de la lecture = le début réel du mix à rejouer : la piste la plus à
         // gauche, pas forcément le début (0) de la timeline.
         _previewOriginSeconds = audible.Min(t => t.AudibleStartSeconds);
 

@@ -88,16 +88,16 @@ internal static class VoiceSignature
         if (v.Drive > 0) s = System.Math.Tanh(s * (1 + v.Drive / 100.0 * 4));
 
         double pure = s;
-        double firstEcho;
+        double filterLayer;
         switch (v.Filter)
         {
-            case Oblezo.Core.Models.VoiceFilter.Static: firstEcho = (random.NextDouble() - 0.5) * 0.5; break;
-            case Oblezo.Core.Models.VoiceFilter.Glitch: firstEcho = -s + 0.55 * System.Math.Sin(phase * 2.6); break;
-            case Oblezo.Core.Models.VoiceFilter.Whisper: firstEcho = 0; break;
-            case Oblezo.Core.Models.VoiceFilter.Bit: firstEcho = 0.3 * System.Math.Sin(phase * 2); break;
-            default: firstEcho = 0; break;
+            case Oblezo.Core.Models.VoiceFilter.Static: filterLayer = (random.NextDouble() - 0.5) * 0.5; break;
+            case Oblezo.Core.Models.VoiceFilter.Glitch: filterLayer = -s + 0.55 * System.Math.Sin(phase * 2.6); break;
+            case Oblezo.Core.Models.VoiceFilter.Whisper: filterLayer = 0; break;
+            case Oblezo.Core.Models.VoiceFilter.Bit: filterLayer = 0.3 * System.Math.Sin(phase * 2); break;
+            default: filterLayer = 0; break;
         }
-        s = pure + firstEcho;
+        s = pure + filterLayer;
         if (v.Filter == Oblezo.Core.Models.VoiceFilter.Whisper) s = System.Math.Clamp(s * 2.2, -0.75, 0.75);
         // Radio discards everything computed above and replaces it with a plain sine.
         if (v.Filter == Oblezo.Core.Models.VoiceFilter.Radio) s = 0.7 * System.Math.Sin(phase * 0.45);
@@ -111,9 +111,9 @@ internal static class VoiceSignature
             // With EchoMs 250, progress reaches 4.8 at t=1. The floor of 4 gives a repeat level of
             // 0.65^4 ≈ 0.18, and the fractional part makes each repeat decay linearly.
             double progress = t * (1000.0 / System.Math.Clamp(v.EchoMs, 100, 800)) * 1.2;
-            double secondRepeat = progress - System.Math.Floor(progress);
-            double firstRepeat = System.Math.Pow(0.65, System.Math.Floor(progress));
-            amplitude = amplitude * (1 - v.Echo / 100.0) + firstRepeat * (1 - secondRepeat) * v.Echo / 100.0;
+            double repeatFraction = progress - System.Math.Floor(progress);
+            double repeatLevel = System.Math.Pow(0.65, System.Math.Floor(progress));
+            amplitude = amplitude * (1 - v.Echo / 100.0) + repeatLevel * (1 - repeatFraction) * v.Echo / 100.0;
         }
         if (v.Space > 0) amplitude = amplitude * (1 - v.Space / 100.0 * 0.7) + System.Math.Exp(-t * 2.2) * v.Space / 100.0 * 0.9;
         // Neutral presets skip the envelope and use a flat 0.45 gain.

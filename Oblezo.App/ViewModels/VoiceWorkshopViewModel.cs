@@ -113,12 +113,11 @@ public sealed partial class VoiceWorkshopViewModel : ObservableObject
 
         // The filter reads _selectedCategory. After the category changes, the view has to be
         // refreshed.
-        var view = new ListCollectionView(Voices)
+        VoicesView = new ListCollectionView(Voices)
         {
             Filter = item => _selectedCategory == AllCategories
                              || ((VoiceCard)item).Category == _selectedCategory,
         };
-        VoicesView = view;
         CategoryChips[0].IsSelected = true;
 
         //Sliders fire on each movement: the engine follows live, but the file is written with a little delay.
@@ -263,9 +262,9 @@ public sealed partial class VoiceWorkshopViewModel : ObservableObject
     /// </summary>
     private static Brush CategoryBackground(string category)
     {
-        var warm = CategoryColors[category];
+        var hue = CategoryColors[category];
         var brush = new LinearGradientBrush(
-            Color.FromArgb(46, warm.R, warm.G, warm.B), Color.FromArgb(0, warm.R, warm.G, warm.B), 90);
+            Color.FromArgb(46, hue.R, hue.G, hue.B), Color.FromArgb(0, hue.R, hue.G, hue.B), 90);
         brush.Freeze();
         return brush;
     }
@@ -542,8 +541,8 @@ public sealed partial class VoiceWorkshopViewModel : ObservableObject
             UnregisterHotkey(collision);
             // Setting by index keeps the card at its place in the grid.
             Voices[index] = card;
-            var kept = _repository.LoadSettings();
-            if (kept.VoiceHotkeys.TryGetValue(replacement.Name, out var binding))
+            var settings = _repository.LoadSettings();
+            if (settings.VoiceHotkeys.TryGetValue(replacement.Name, out var binding))
             {
                 RegisterHotkey(card, binding);
             }
@@ -726,7 +725,7 @@ public sealed partial class VoiceWorkshopViewModel : ObservableObject
             chain.VoiceSpectrum.ReadSpectrum(_spectrumRead);
             // Spectrum bins are 44100 / 2048 ≈ 21.5 Hz wide. The 1024 values read cover 0 up to
             // about 22 kHz, half the sample rate.
-            var hz = 44100d / 2048;
+            var hz = 44100d / SpectrumTapSampleProvider.FftSize;
             for (var i = 0; i < BarCount; i++)
             {
                 // Bars are spaced on a log scale from 70 Hz to 12 kHz, so each one spans the same
